@@ -1,0 +1,24 @@
+/// <summary>
+/// Wraps labels, names and paths as text.
+/// </summary>
+internal interface IStringFormatter
+{
+	string WrapLabel(string label);
+
+	string WrapName(string name);
+
+	string WrapPath(string path);
+}
+
+/// <summary>
+/// Start position paired with a depth.
+/// </summary>
+internal struct Span
+{
+	/// <summary>
+	/// Fields are mutable; assigning a Span copies both, and default is zero.
+	/// </summary>
+	public int Start;
+
+	public int Depth;
+}

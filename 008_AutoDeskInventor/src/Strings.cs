@@ -1,0 +1,62 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+
+internal sealed class Strings
+{
+	private delegate string StringDecoder(int key);
+
+	private sealed class StringTable
+	{
+		private static readonly StringDecoder Decoder;
+
+		public static readonly StringTable Instance;
+
+		private Dictionary<int, string> _strings;
+
+		static StringTable()
+		{
+			// Decoder must be assigned before Instance, because the constructor calls Decoder.
+			Decoder = DecodeString;
+			Instance = new StringTable();
+		}
+
+		private StringTable()
+		{
+			// Opens the resource named by Decoder(0) and wraps the stream with q.bn before reading
+			// entries.
+			Stream stream = q.bn(Assembly.GetExecutingAssembly().GetManifestResourceStream(Decoder(0)));
+			BinaryReader binaryReader = new BinaryReader(stream);
+			_strings = new Dictionary<int, string>();
+			long num = stream.Length;
+			while (stream.Position < num)
+			{
+				// Keys come from each entry's start offset: (position + 63) ^ 8460. Offset 0 gives
+				// 8499 and offset 13 gives 8512. Offsets only increase, so Add never sees a
+				// duplicate key.
+				_strings.Add(((int)stream.Position + 63) ^ 8460, binaryReader.ReadString());
+			}
+		}
+
+		public string Get(int id)
+		{
+			// An unknown id throws KeyNotFoundException; there is no fallback.
+			return _strings[id];
+		}
+	}
+
+	public static string Lookup(int id)
+	{
+		return StringTable.Instance.Get(id);
+	}
+
+	public static string DecodeString(int key)
+	{
+		char[] array = "(>$3".ToCharArray();
+		for (int num = array.Length - 1; num >= 0; num--)
+		{
+			array[num] = (char)(array[num] ^ 114 ^ key);
+		}
+		return new string(array);
+	}
+}
