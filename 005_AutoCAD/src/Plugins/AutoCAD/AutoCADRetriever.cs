@@ -22,6 +22,11 @@ namespace Plugins.AutoCAD
 			return application.GetApplicationName().Contains("AcWin", StringComparison.OrdinalIgnoreCase);
 		}
 
+		protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+		{
+			return GetInfo();
+		}
+
 		private DocumentInfo GetInfo()
 		{
 			dynamic wrapper = null;

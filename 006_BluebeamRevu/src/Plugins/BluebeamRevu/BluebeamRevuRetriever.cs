@@ -39,7 +39,7 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
 
     protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
     {
-        int? windowHandle = application.WindowHandle;
+        int? windowHandle = (int)application.WindowHandle;
         if (!windowHandle.HasValue)
         {
             return null;
@@ -53,9 +53,9 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
             {
                 return null;
             }
-            windowHandle = application.WindowHandle;
+            windowHandle = (int)application.WindowHandle;
             InvalidateCacheIfNecessary(windowHandle.Value);
-            windowHandle = application.WindowHandle;
+            windowHandle = (int)application.WindowHandle;
             // The cache lookup runs after InvalidateCacheIfNecessary, which guarantees an entry
             // for this handle, possibly the empty one.
             ReadOnlyDictionary<string, DocumentRecord> readOnlyDictionary = ((IReadOnlyDictionary<int, ReadOnlyDictionary<string, DocumentRecord>>)cachedFilenames).GetValueOrDefault(windowHandle.Value);
@@ -109,9 +109,9 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
             {
                 return null;
             }
-            // Returns the first capture group's trimmed text even when it is empty, so an unused
-            // alternative's empty group can win over a later filled one.
-            return match.Groups.Cast<Group>().Skip(1).Select((Group x) => x.Value.Trim())
+            // Returns the trimmed text of the first capture group that took part in the match, so
+            // an unused alternative's empty group never wins over the one that matched.
+            return match.Groups.Cast<Group>().Skip(1).Where((Group x) => x.Success).Select((Group x) => x.Value.Trim())
                 .FirstOrDefault();
         }
     }

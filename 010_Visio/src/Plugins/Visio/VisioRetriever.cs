@@ -19,6 +19,11 @@ namespace Plugins.Visio
 			// qualifies.
 			return application.ProcessPath.EndsWith("visio.exe", StringComparison.InvariantCultureIgnoreCase);
 		}
+		protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+		{
+			return GetDocumentInfo();
+		}
+
 		private DocumentInfo GetDocumentInfo()
 		{
 			dynamic visio = null;

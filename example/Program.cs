@@ -1,0 +1,67 @@
+// The example host: creates one part's [Plugin] classes, handing their constructors the stand-in
+// host services, then answers one active window a line from standard input.
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using Finkit.ManicTime.Shared.Plugins;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+if (args.Length < 1)
+{
+    Console.Error.WriteLine("usage: example PART-FOLDER");
+    return 2;
+}
+
+var registry = new ServiceRegistry();
+object[] services = { registry };
+var plugins = Assembly.Load(new AssemblyName(args[0])).GetTypes()
+    .Where(t => t.GetCustomAttribute<PluginAttribute>() != null)
+    .Select(t =>
+    {
+        var constructor = t.GetConstructors().Single();
+        return constructor.Invoke(constructor.GetParameters()
+            .Select(p => services.First(p.ParameterType.IsInstanceOfType)).ToArray());
+    })
+    .ToArray();
+
+string line;
+while ((line = Console.ReadLine()) != null)
+{
+    var application = new ApplicationInfo();
+    foreach (var field in line.Split('\t', StringSplitOptions.RemoveEmptyEntries))
+    {
+        var parts = field.Split('=', 2);
+        var property = typeof(ApplicationInfo).GetProperty(parts[0]);
+        var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+        property.SetValue(application, type == typeof(IntPtr)
+            ? new IntPtr(long.Parse(parts[1], CultureInfo.InvariantCulture))
+            : Convert.ChangeType(parts[1], type, CultureInfo.InvariantCulture));
+    }
+
+    foreach (var retriever in registry.GetAll<IDocumentRetreiver>())
+        Answer("document", () =>
+        {
+            var document = retriever.GetDocument(application);
+            return document == null ? null : string.Join("; ", document.GetType().GetProperties()
+                .Select(p => (p.Name, Value: p.GetValue(document))).Where(p => p.Value != null)
+                .Select(p => $"{p.Name}={p.Value}"));
+        });
+    foreach (var provider in registry.GetAll<IApplicationStatusProvider>())
+        Answer("status", () => provider.GetApplicationStatus(application, application.WindowHandle)?.ToString());
+}
+
+GC.KeepAlive(plugins);
+return 0;
+
+static void Answer(string kind, Func<string> answer)
+{
+    try
+    {
+        Console.WriteLine($"{kind}: {answer() ?? "none"}");
+    }
+    catch (Exception exception)
+    {
+        Console.WriteLine($"error: {exception.GetType().Name}: {exception.Message}");
+    }
+}
