@@ -62,6 +62,7 @@ static void Answer(string kind, Func<string> answer)
     }
     catch (Exception exception)
     {
+        exception = exception.GetBaseException();
         Console.WriteLine($"error: {exception.GetType().Name}: {exception.Message}");
     }
 }

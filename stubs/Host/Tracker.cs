@@ -36,6 +36,11 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
         public string DocumentName { get; set; }
         public string DocumentType { get; set; }
         public string DocumentGroupName { get; set; }
+        public string DocumentPath { get; set; }
+        public string DocumentIconUrl { get; set; }
+        public string FullUri { get; set; }
+        public string Domain { get; set; }
+        public string Authority { get; set; }
     }
 
     public interface IDocumentRetreiver
@@ -74,6 +79,13 @@ namespace ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTrack
     public class DocumentRetreiverAttribute : Attribute
     {
         public DocumentCacheOption DocumentCacheOption { get; set; }
+    }
+
+    public interface IAutomationDocumentRetreiver
+    {
+        DocumentInfo GetDocumentFromProcess(IntPtr windowHandle);
+
+        bool TestRules(IntPtr windowHandle);
     }
 
     public abstract class DocumentRetreiverBase : IDocumentRetreiver

@@ -30,6 +30,11 @@ namespace Plugins.AutoDeskInventor
 			return application.ProcessName.Equals(Strings.Lookup(8512), StringComparison.OrdinalIgnoreCase);
 		}
 
+		protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+		{
+			return GetActiveDocumentInfo();
+		}
+
 		/// <summary>
 		/// Returns null when the path check succeeds. Each call creates a new COM object, and the
 		/// finally block releases it whether the lookup succeeds or throws.

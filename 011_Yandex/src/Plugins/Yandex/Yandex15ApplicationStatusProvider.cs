@@ -1,6 +1,5 @@
 using System;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
-using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.WindowTracking;
 using UIAComWrapper;
 
 namespace Plugins.Yandex
