@@ -18,6 +18,7 @@ public class SocketTests
         using (var client = new WebSocket("ws://127.0.0.1:8754/"))
         {
             client.Connect();
+            Thread.Sleep(200);
             client.Send("{\"ProcessId\":4242,\"Url\":\"https://example.org/page?q=1\",\"Title\":\"Page\"}");
             client.Send("{\"ProcessName\":\"TestBrowser\",\"DocumentType\":\"File\",\"Document\":\"/home/u/report.txt\",\"IsPrivate\":true}");
             Thread.Sleep(500);
