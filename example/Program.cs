@@ -2,19 +2,36 @@
 // host services, then answers one active window a line from standard input.
 using System;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 
 if (args.Length < 1)
 {
-    Console.Error.WriteLine("usage: example PART-FOLDER");
+    Console.Error.WriteLine("usage: example PART-FOLDER [--data DIR] [--plugins DIR] [--setting NAME=VALUE]...");
     return 2;
 }
 
+// Options: --data DIR (the settings' data directory), --plugins DIR (the plug-in's folder) and
+// --setting NAME=VALUE, any number of times.
+var options = args.Skip(1).Chunk(2).Where(o => o.Length == 2).ToLookup(o => o[0], o => o[1]);
 var registry = new ServiceRegistry();
-object[] services = { registry };
+object[] services =
+{
+    registry,
+    new GlobalAppSettings(
+        options["--data"].LastOrDefault() ?? Path.GetTempPath(),
+        options["--setting"].Select(s => s.Split('=', 2)).ToDictionary(s => s[0], s => (object)s[1])),
+    new PluginContext
+    {
+        RootPluginDirectory = options["--plugins"].LastOrDefault() ?? AppContext.BaseDirectory,
+        TemporaryDirectory = Path.GetTempPath()
+    }
+};
 var plugins = Assembly.Load(new AssemblyName(args[0])).GetTypes()
     .Where(t => t.GetCustomAttribute<PluginAttribute>() != null)
     .Select(t =>

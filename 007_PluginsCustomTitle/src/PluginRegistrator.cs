@@ -49,11 +49,12 @@ namespace Plugins.CustomTitle
 
         private void OnAppSettingsChanged(IGlobalAppSettingsSnapshot settings)
         {
-            // A missing or null setting counts as false.
+            // A missing or null setting counts as false, so the check stays enabled.
             var pauseAutoJumpListDocumentCheck =
                 settings.Get<bool?>("PauseAutoJumpListDocumentCheck") == true;
 
-            _jumpListRecentFileRetriever.SetIsEnabled(pauseAutoJumpListDocumentCheck);
+            // Pausing the check disables it.
+            _jumpListRecentFileRetriever.SetIsEnabled(!pauseAutoJumpListDocumentCheck);
         }
 
         /// <summary>

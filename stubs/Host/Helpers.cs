@@ -134,3 +134,13 @@ namespace Finkit.ManicTime.Shared.Helpers
         }
     }
 }
+
+namespace Finkit.ManicTime.Shared
+{
+    public static class Log
+    {
+        public static void Exception(Exception exception) => Console.Error.WriteLine("error: " + exception.Message);
+
+        public static void Debug(string format, params object[] args) => Console.Error.WriteLine("debug: " + string.Format(format, args));
+    }
+}

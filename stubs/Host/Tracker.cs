@@ -43,6 +43,27 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
         public string Authority { get; set; }
     }
 
+    /// <summary>
+    /// A document found for a window, valid while the window's process and title stay the same.
+    /// </summary>
+    public class DocumentCache
+    {
+        private readonly ApplicationInfo _application;
+
+        public DocumentCache(ApplicationInfo application, DocumentInfo document, DocumentCacheOption option)
+        {
+            _application = application;
+            Document = document;
+        }
+
+        public DocumentInfo Document { get; }
+
+        public bool IsValid => Document != null;
+
+        public bool Compare(ApplicationInfo application) =>
+            application.ProcessId == _application.ProcessId && application.WindowTitle == _application.WindowTitle;
+    }
+
     public interface IDocumentRetreiver
     {
         DocumentInfo GetDocument(ApplicationInfo application);

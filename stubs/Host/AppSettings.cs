@@ -1,0 +1,66 @@
+// Stand-in for the host's global settings and the context it hands a plug-in: a snapshot of named
+// values and the data directory, and the plug-in's own folders.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+
+namespace Finkit.ManicTime.Shared.AppSettings
+{
+    public interface IGlobalAppSettingsSnapshot
+    {
+        string DataDirectory { get; }
+
+        T Get<T>(string name);
+    }
+
+    public class GlobalAppSettings : IGlobalAppSettingsSnapshot
+    {
+        private readonly Dictionary<string, object> _values;
+        private readonly List<Action<IGlobalAppSettingsSnapshot>> _subscribers = new();
+
+        public GlobalAppSettings(string dataDirectory, Dictionary<string, object> values)
+        {
+            DataDirectory = dataDirectory;
+            _values = values;
+        }
+
+        public string DataDirectory { get; }
+
+        public IGlobalAppSettingsSnapshot Snapshot() => this;
+
+        /// <summary>A missing setting gives default; a text value is converted to T.</summary>
+        public T Get<T>(string name)
+        {
+            if (!_values.TryGetValue(name, out var value) || value == null)
+                return default;
+            if (value is T typed)
+                return typed;
+            return (T)Convert.ChangeType(value, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>Calls the handler on each later change, until the result is disposed.</summary>
+        public IDisposable SafeSubscribe(Action<IGlobalAppSettingsSnapshot> handler)
+        {
+            _subscribers.Add(handler);
+            return new Subscription(() => _subscribers.Remove(handler));
+        }
+
+        private sealed class Subscription : IDisposable
+        {
+            private readonly Action _dispose;
+
+            public Subscription(Action dispose) => _dispose = dispose;
+
+            public void Dispose() => _dispose();
+        }
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
+{
+    public class PluginContext
+    {
+        public string RootPluginDirectory { get; set; }
+        public string TemporaryDirectory { get; set; }
+    }
+}
