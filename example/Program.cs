@@ -1,11 +1,20 @@
 // The example host: creates one part's [Plugin] classes, handing their constructors the stand-in
-// host services, then answers one active window a line from standard input.
+// host services. A tracker part then answers one active window a line from standard input; a
+// timeline part prints what it registered, then loads one date a line through its registrations.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Client.Views.WizardFramework;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.ObjectBuilding;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
@@ -20,31 +29,42 @@ if (args.Length < 1)
 // --setting NAME=VALUE, any number of times.
 var options = args.Skip(1).Chunk(2).Where(o => o.Length == 2).ToLookup(o => o[0], o => o[1]);
 var registry = new ServiceRegistry();
-object[] services =
-{
-    registry,
-    new GlobalAppSettings(
+var timelineTypes = new TimelineTypeRegistry();
+var sourceTypes = new SourceTypeRegistry();
+var builder = new ObjectBuilder()
+    .Add(registry)
+    .Add(timelineTypes)
+    .Add(sourceTypes)
+    .Add(Translation.Current)
+    .Add(new GlobalAppSettings(
         options["--data"].LastOrDefault() ?? Path.GetTempPath(),
-        options["--setting"].Select(s => s.Split('=', 2)).ToDictionary(s => s[0], s => (object)s[1])),
-    new PluginContext
+        options["--setting"].Select(s => s.Split('=', 2)).ToDictionary(s => s[0], s => (object)s[1])))
+    .Add(new PluginContext
     {
         RootPluginDirectory = options["--plugins"].LastOrDefault() ?? AppContext.BaseDirectory,
         TemporaryDirectory = Path.GetTempPath()
-    }
-};
-var plugins = Assembly.Load(new AssemblyName(args[0])).GetTypes()
+    });
+var plugins = LoadableTypes(Assembly.Load(new AssemblyName(args[0])))
     .Where(t => t.GetCustomAttribute<PluginAttribute>() != null)
-    .Select(t =>
-    {
-        var constructor = t.GetConstructors().Single();
-        return constructor.Invoke(constructor.GetParameters()
-            .Select(p => services.First(p.ParameterType.IsInstanceOfType)).ToArray());
-    })
+    .Select(builder.Build)
     .ToArray();
+
+foreach (var timelineType in timelineTypes.TimelineTypes)
+    Console.WriteLine($"timeline type: {timelineType.TypeName} ({timelineType.GetDefaultDisplayName()})");
+foreach (var sourceType in sourceTypes.SourceTypes)
+    Console.WriteLine($"source type: {sourceType.Name} ({sourceType.DisplayName})");
 
 string line;
 while ((line = Console.ReadLine()) != null)
 {
+    if (timelineTypes.TimelineTypes.Count > 0)
+    {
+        var date = DateTime.ParseExact(line.Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture);
+        foreach (var timelineType in timelineTypes.TimelineTypes)
+            LoadDay(timelineTypes.Create(timelineType.TypeName, timelineType.TypeName), sourceTypes.DayViewLoaders[timelineType.TypeName], date);
+        continue;
+    }
+
     var application = new ApplicationInfo();
     foreach (var field in line.Split('\t', StringSplitOptions.RemoveEmptyEntries))
     {
@@ -70,6 +90,33 @@ while ((line = Console.ReadLine()) != null)
 
 GC.KeepAlive(plugins);
 return 0;
+
+// The view types of a WPF part cannot load here, where WPF does not run; the rest can.
+static Type[] LoadableTypes(Assembly assembly)
+{
+    try
+    {
+        return assembly.GetTypes();
+    }
+    catch (ReflectionTypeLoadException exception)
+    {
+        return exception.Types.Where(t => t != null).ToArray();
+    }
+}
+
+static void LoadDay(Timeline timeline, IDayViewLoader loader, DateTime date)
+{
+    using var done = new ManualResetEventSlim();
+    loader.BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, date, date.AddDays(1), (results, exception) =>
+    {
+        if (exception != null)
+            Answer("activity", () => throw exception);
+        foreach (var activity in results.Values.Where(r => r != null).SelectMany(r => r.Activities))
+            Console.WriteLine($"activity: {activity.StartTime:yyyy-MM-dd HH:mm} {activity.EndTime:yyyy-MM-dd HH:mm} {activity.DisplayName} ({activity.Group?.DisplayName})");
+        done.Set();
+    });
+    done.Wait();
+}
 
 static void Answer(string kind, Func<string> answer)
 {

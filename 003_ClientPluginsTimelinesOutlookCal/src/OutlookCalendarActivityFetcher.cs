@@ -26,7 +26,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             // Throws InvalidCastException if the timeline is not an OutlookCalendarTimeline.
             var outlookCalendarTimeline = (OutlookCalendarTimeline) timeline;
 
-            var dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShiftAsTimeSpan();
+            var dayStartShift = globalAppSettings.Snapshot().GetDayStartShiftAsTimeSpan();
 
             // Walks days from endDate back to startDate inclusive, so results come newest day
             // first; startDate greater than endDate yields nothing.

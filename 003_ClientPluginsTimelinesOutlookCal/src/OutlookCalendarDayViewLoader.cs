@@ -50,7 +50,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                     () => timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
                                     fromLocalTime,
                                     toLocalTime,
-                                    globalAppSettings.GetSnapshot().GetDayStartShiftAsTimeSpan()),
+                                    globalAppSettings.Snapshot().GetDayStartShiftAsTimeSpan()),
                                 new Folder[0],
                                 null)), null);
                         }

@@ -114,7 +114,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     // occurrences are expanded within the filtered result.
                     invoke(folderItems, "Sort", System.Reflection.BindingFlags.InvokeMethod, "[Start]", false);
                     invoke(folderItems, "IncludeRecurrences", System.Reflection.BindingFlags.SetProperty, true);
-                    var filteredItems = invoke(folderItems, "RecurrencePattern", System.Reflection.BindingFlags.InvokeMethod, filter);
+                    // Items.Restrict applies the filter.
+                    var filteredItems = invoke(folderItems, "Restrict", System.Reflection.BindingFlags.InvokeMethod, filter);
 
                     var appointmentItem = invoke(filteredItems, "GetFirst", System.Reflection.BindingFlags.InvokeMethod);
 
@@ -219,7 +220,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             try
             {
                 outlookApplication = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
-                var outlookNamespace = invoke(outlookApplication, "GetNamespace", System.Reflection.BindingFlags.GetProperty);
+                // GetNamespace is a method that takes the namespace type, as in GetEvents.
+                var outlookNamespace = invoke(outlookApplication, "GetNamespace", System.Reflection.BindingFlags.InvokeMethod, new object[] { "MAPI" });
                 var operationSource = invoke(outlookNamespace, "Session", System.Reflection.BindingFlags.GetProperty);
                 var collection = new List<OutlookCalendarFolder>();
                 defaultAcount(collection, "", operationSource, 0);

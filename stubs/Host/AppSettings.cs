@@ -60,6 +60,7 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
 {
     public class PluginContext
     {
+        public object Spec { get; set; }
         public string RootPluginDirectory { get; set; }
         public string TemporaryDirectory { get; set; }
     }

@@ -19,3 +19,11 @@ namespace Finkit.ManicTime.Common.Win32.COM
         public static dynamic AsReflectionDynamic(object instance) => instance;
     }
 }
+
+namespace Finkit.ManicTime.Common.Win32.COM
+{
+    public static class MarshalEx
+    {
+        public static object GetActiveObject(string progId) => ComHelper.GetActiveObject(progId);
+    }
+}

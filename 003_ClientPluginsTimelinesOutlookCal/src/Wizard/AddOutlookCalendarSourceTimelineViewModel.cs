@@ -228,10 +228,12 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                 OutlookCalendarTimeline timeline;
                 if (this.State.EditedTimeline == null)
                 {
+                    // Created and stored under the names the plug-in registers its factory and
+                    // source type with.
                     timeline = (OutlookCalendarTimeline)this._timelineFactory.Create(
-                        nameof(OutlookCalendarTimeline),
+                        OutlookCalendarLoaderPlugin.TimelineTypeName,
                         nameof(OutlookCalendarTimeline));
-                    timeline.SourceTypeName = nameof(OutlookCalendarTimeline);
+                    timeline.SourceTypeName = OutlookCalendarLoaderPlugin.SourceTypeName;
                 }
                 else
                 {
@@ -251,7 +253,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                     () => _timelineEntityFactory.Create<Activity>(timeline),
                     Clock.Now().Date,
                     Clock.Now().AddDays(1).Date,
-                    this._globalAppSettings.GetSnapshot().GetDayStartShiftAsTimeSpan()
+                    this._globalAppSettings.Snapshot().GetDayStartShiftAsTimeSpan()
                 );
 
                 if (this.State.EditedTimeline == null)
