@@ -53,14 +53,18 @@ foreach (var timelineType in timelineTypes.TimelineTypes)
     Console.WriteLine($"timeline type: {timelineType.TypeName} ({timelineType.GetDefaultDisplayName()})");
 foreach (var sourceType in sourceTypes.SourceTypes)
     Console.WriteLine($"source type: {sourceType.Name} ({sourceType.DisplayName})");
+foreach (var typeName in sourceTypes.AddTimelineViewModelFactories.Keys)
+    Console.WriteLine($"wizard: {typeName}");
 
 string line;
 while ((line = Console.ReadLine()) != null)
 {
+    if (line.Trim().Length == 0)
+        continue;
     if (timelineTypes.TimelineTypes.Count > 0)
     {
         var date = DateTime.ParseExact(line.Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture);
-        foreach (var timelineType in timelineTypes.TimelineTypes)
+        foreach (var timelineType in timelineTypes.TimelineTypes.Where(t => sourceTypes.DayViewLoaders.ContainsKey(t.TypeName)))
             LoadDay(timelineTypes.Create(timelineType.TypeName, timelineType.TypeName), sourceTypes.DayViewLoaders[timelineType.TypeName], date);
         continue;
     }

@@ -21,7 +21,7 @@ public class SocketTests
             Thread.Sleep(200);
             client.Send("{\"ProcessId\":4242,\"Url\":\"https://example.org/page?q=1\",\"Title\":\"Page\"}");
             client.Send("{\"ProcessName\":\"TestBrowser\",\"DocumentType\":\"File\",\"Document\":\"/home/u/report.txt\",\"IsPrivate\":true}");
-            Thread.Sleep(500);
+            SpinWait.SpinUntil(() => retriever.GetDocument(new ApplicationInfo { ProcessName = "testbrowser" }) != null, 5000);
         }
 
         var byId = retriever.GetDocument(new ApplicationInfo { ProcessName = "other", ProcessId = 4242 });

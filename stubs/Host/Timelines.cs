@@ -378,3 +378,11 @@ namespace Finkit.ManicTime.Shared.DayStartShift
         public static int FromUnshiftedDateTime(this DateTime dateTime) => (int)(dateTime.Ticks / TimeSpan.TicksPerDay);
     }
 }
+
+namespace Finkit.ManicTime.Common.Servers.Repositories
+{
+    /// <summary>The host hands this to the Exchange wizard; no part calls a member of it.</summary>
+    public interface IPE
+    {
+    }
+}

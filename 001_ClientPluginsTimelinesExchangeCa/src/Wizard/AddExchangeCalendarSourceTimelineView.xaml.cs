@@ -1,6 +1,6 @@
 namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 {
-	using Oblatix.CyveTor.Client.Main.Views;
+	using Finkit.ManicTime.Client.Main.Views;
 	
 	public partial class AddExchangeCalendarSourceTimelineView : ViewControl
 	{

@@ -1,16 +1,16 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows;
-using Oblatix.CyveTor.Client.Main.Views;
-using Oblatix.CyveTor.Client.Views;
-using Oblatix.CyveTor.Common;
-using Oblatix.CyveTor.Common.Core;
-using Oblatix.CyveTor.Common.Servers.Repositories;
-using Oblatix.CyveTor.Plugins;
-using Oblatix.CyveTor.Shared;
-using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.Helpers;
-using Oblatix.CyveTor.Shared.Logging;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Logging;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 {
@@ -126,8 +126,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 			office365Calendar = office365CalenderService;
 			ipe = iIpe;
 			this.globalAppSettings = globalAppSettings;
-			Name = Oblatix.CyveTor.Common.Localization.Translation.Current["ExchangeCalenderTimeline"];
-			Title = Oblatix.CyveTor.Common.Localization.Translation.Current["ExchangeCalenderTimeline"];
+			Name = Finkit.ManicTime.Common.Localization.Translation.Current["ExchangeCalenderTimeline"];
+			Title = Finkit.ManicTime.Common.Localization.Translation.Current["ExchangeCalenderTimeline"];
 			UpdateInterval = "60";
 			HelpTopic = WebTopics.HelpAddExchangeTimeline;
 			IsAuthSuccess = false;
@@ -149,7 +149,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 			{
 				Title = !string.IsNullOrEmpty(State.EditedTimeline.DisplayName)
 					? State.EditedTimeline.DisplayName
-					: Oblatix.CyveTor.Common.Localization.Translation.Current["NewTimeline.Default"];
+					: Finkit.ManicTime.Common.Localization.Translation.Current["NewTimeline.Default"];
 				// The interval is shown in seconds, e.g. a TimeSpan of 2 minutes displays as
 				// "120".
 				UpdateInterval = State.EditedTimeline.UpdateInterval.TotalSeconds.ToString();
