@@ -22,3 +22,15 @@ internal struct Span
 
 	public int Depth;
 }
+
+/// <summary>
+/// Labels as they are; names and paths in double quotes.
+/// </summary>
+internal class StringFormatter : IStringFormatter
+{
+	public string WrapLabel(string label) => label;
+
+	public string WrapName(string name) => $"\"{name}\"";
+
+	public string WrapPath(string path) => $"\"{path}\"";
+}

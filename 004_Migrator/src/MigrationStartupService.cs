@@ -120,7 +120,7 @@ internal partial class MigrationStartupService : IStartupService
 		// gets below.
 		this.target = databaseProvider.Get(
 			new SqlConnectionInfo(
-				targetAppSettings.Snapshot.Get<string>(ResourceStrings.GetString(27838)),
+				targetAppSettings.Snapshot().Get<string>(ResourceStrings.GetString(27838)),
 				fileConfiguration.Get<string>(ConfigurationKeys.MigrateSourceKey),
 				connectionPool: null));
 		this.source = new SourceDatabaseReader(fileConfiguration.Get<string>(ConfigurationKeys.SourcePath), fileConfiguration.Get<string>(ConfigurationKeys.MigrateSourceKey));
@@ -225,12 +225,12 @@ internal partial class MigrationStartupService : IStartupService
 		}
 
 		// The data directory is copied only when the source marks it as non-default. If the flag
-		// is missing, it is copied only when it equals the current default directory. A null or
-		// empty directory is never copied.
+		// is missing, it is copied only when it differs from the current default directory. A null
+		// or empty directory is never copied.
 		if (!string.IsNullOrEmpty(sourceSettings.DataDirectory) &&
 			(sourceSettings.IsDefaultDataDirectory == false ||
 				(!sourceSettings.IsDefaultDataDirectory.HasValue &&
-					sourceSettings.DataDirectory == SystemEnvironment.Current.DataDirectory)))
+					sourceSettings.DataDirectory != SystemEnvironment.Current.DataDirectory)))
 		{
 			using (IGlobalAppSettingsUpdater updater = await this.targetAppSettings.BeginUpdateAsync(cancellationToken).ConfigureAwait(false))
 			{
@@ -739,8 +739,8 @@ internal partial class MigrationStartupService : IStartupService
 	/// <summary>
 	/// Cuts the queue into blocks and writes each as a numbered change block. Returns the last
 	/// block number and how many activities were written. Without flushAll it stops once fewer than
-	/// blockSize changes remain. With flushAll the rest is taken one change per block. With
-	/// blockSize 100 and 250 queued, that gives two blocks of 100 and then 50 single-change blocks.
+	/// blockSize changes remain. With flushAll the rest is taken as one block. With blockSize 100
+	/// and 250 queued, that gives two blocks of 100 and then one block of 50.
 	/// </summary>
 	private async Task<Tuple<int, int>> WriteChangesAsync(IDatabaseTransaction transaction, ConcurrentQueue<Change> changes, int lastChangeNumber, int blockSize, string changeLogId, bool flushAll, CancellationToken cancellationToken)
 	{
@@ -750,7 +750,7 @@ internal partial class MigrationStartupService : IStartupService
 		List<Change[]> blocks = new List<Change[]>();
 		while (changes.Count >= (flushAll ? 1 : blockSize))
 		{
-			blocks.Add(QueueExtensions.DequeueRange(changes, changes.Count >= blockSize ? blockSize : 1).ToArray());
+			blocks.Add(QueueExtensions.DequeueRange(changes, changes.Count >= blockSize ? blockSize : changes.Count).ToArray());
 		}
 
 		// Blocks are serialized in parallel. Ordering by index restores queue order, so block

@@ -3,6 +3,8 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace Finkit.ManicTime.Shared.AppSettings
 {
@@ -11,6 +13,13 @@ namespace Finkit.ManicTime.Shared.AppSettings
         string DataDirectory { get; }
 
         T Get<T>(string name);
+    }
+
+    public interface IGlobalAppSettingsUpdater : IDisposable
+    {
+        void Set(string name, object value);
+
+        Task CommitAsync(CancellationToken cancellationToken);
     }
 
     public class GlobalAppSettings : IGlobalAppSettingsSnapshot
@@ -38,11 +47,37 @@ namespace Finkit.ManicTime.Shared.AppSettings
             return (T)Convert.ChangeType(value, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), CultureInfo.InvariantCulture);
         }
 
+        /// <summary>Values set on the updater take effect, and reach the subscribers, on commit.</summary>
+        public Task<IGlobalAppSettingsUpdater> BeginUpdateAsync(CancellationToken cancellationToken) =>
+            Task.FromResult<IGlobalAppSettingsUpdater>(new Updater(this));
+
         /// <summary>Calls the handler on each later change, until the result is disposed.</summary>
         public IDisposable SafeSubscribe(Action<IGlobalAppSettingsSnapshot> handler)
         {
             _subscribers.Add(handler);
             return new Subscription(() => _subscribers.Remove(handler));
+        }
+
+        private sealed class Updater : IGlobalAppSettingsUpdater
+        {
+            private readonly GlobalAppSettings _settings;
+            private readonly Dictionary<string, object> _changes = new();
+
+            public Updater(GlobalAppSettings settings) => _settings = settings;
+
+            public void Set(string name, object value) => _changes[name] = value;
+
+            public Task CommitAsync(CancellationToken cancellationToken)
+            {
+                foreach (var change in _changes)
+                    _settings._values[change.Key] = change.Value;
+                _settings._subscribers.ForEach(handler => handler(_settings));
+                return Task.CompletedTask;
+            }
+
+            public void Dispose()
+            {
+            }
         }
 
         private sealed class Subscription : IDisposable

@@ -137,10 +137,26 @@ namespace Finkit.ManicTime.Shared.Helpers
 
 namespace Finkit.ManicTime.Shared
 {
+    /// <summary>
+    /// Writes to standard error and, once a directory is set, to log.txt in it too.
+    /// </summary>
     public static class Log
     {
-        public static void Exception(Exception exception) => Console.Error.WriteLine("error: " + exception.Message);
+        public static string Directory { get; set; }
 
-        public static void Debug(string format, params object[] args) => Console.Error.WriteLine("debug: " + string.Format(format, args));
+        public static void Exception(Exception exception) => Write("error: " + exception.Message);
+
+        public static void Debug(string format, params object[] args) => Write("debug: " + string.Format(format, args));
+
+        public static void LogDebug(string message) => Write("debug: " + message);
+
+        public static void LogInformation(string format, params object[] args) => Write("info: " + string.Format(format, args));
+
+        private static void Write(string line)
+        {
+            Console.Error.WriteLine(line);
+            if (Directory != null)
+                System.IO.File.AppendAllText(System.IO.Path.Combine(Directory, "log.txt"), line + Environment.NewLine);
+        }
     }
 }

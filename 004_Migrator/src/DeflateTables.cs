@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+
+// Declarations that InflateHelper.cs, ResourceLookup.cs and AssemblyResolver.cs need to compile.
+// Per the project's rule on hidden resources, nothing here decodes: every table, builder and the
+// stream wrapper throw NotSupportedException.
+internal sealed class HuffmanNode
+{
+	public bool IsLeaf;
+	public HuffmanNode Left;
+	public HuffmanNode Right;
+	public int Value;
+}
+
+internal sealed class HuffmanTrees
+{
+	public HuffmanNode Literals;
+	public HuffmanNode Distances;
+}
+
+internal static class DeflateTables
+{
+	public static HuffmanTrees FixedTrees => throw new NotSupportedException();
+	public static int[] DistanceBase => throw new NotSupportedException();
+	public static int[] DistanceExtraBits => throw new NotSupportedException();
+	public static int[] CodeLengthOrder => throw new NotSupportedException();
+
+	public static HuffmanTrees CreateTrees(Span[] literals, Span[] distances) => throw new NotSupportedException();
+	public static void GetLengthBase(int symbol, out int baseLength, out int extraBits) => throw new NotSupportedException();
+	public static Span[] FromLengths(int[] lengths) => throw new NotSupportedException();
+	public static HuffmanNode BuildTree(Span[] spans) => throw new NotSupportedException();
+	public static void AssignCodes(Span[] spans) => throw new NotSupportedException();
+}
+
+internal static class StreamWrapper
+{
+	public static MemoryStream bn(Stream stream) => throw new NotSupportedException("The hidden resource is not unpacked in this build.");
+}
