@@ -38,15 +38,15 @@ namespace Plugins.CustomTitle
 
         public DocumentInfo GetDocument(ApplicationInfo application)
         {
+            var title = application.WindowTitle ?? string.Empty;
             var rule = ReadRules().FirstOrDefault(r =>
-                string.Equals(r.Process, application.ProcessName, StringComparison.OrdinalIgnoreCase)
-                && r.Title.IsMatch(application.WindowTitle ?? string.Empty));
+                string.Equals(r.Process, application.ProcessName, StringComparison.OrdinalIgnoreCase) && r.Title.IsMatch(title));
             if (rule.Title == null)
             {
                 return null;
             }
 
-            var document = rule.Title.Match(application.WindowTitle).Result(rule.Document);
+            var document = rule.Title.Match(title).Result(rule.Document);
             if (!document.StartsWith(FolderPrefix, StringComparison.OrdinalIgnoreCase))
             {
                 return new DocumentInfo { Name = document };

@@ -53,13 +53,11 @@ namespace Finkit.ManicTime.Plugins.Timelines
         {
             TimelineType = timelineType;
             TypeName = typeName;
-            GenericTypeName = genericTypeName;
             _getDefaultDisplayName = getDefaultDisplayName;
         }
 
         public TimelineType TimelineType { get; }
         public string TypeName { get; }
-        public string GenericTypeName { get; }
         public Dictionary<string, object> Properties { get; } = new();
 
         /// <summary>Falls back to the type's default name while none is set.</summary>
