@@ -9,6 +9,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Client.Views.WizardFramework;
 using Finkit.ManicTime.Common.Localization;
@@ -53,8 +54,9 @@ foreach (var timelineType in timelineTypes.TimelineTypes)
     Console.WriteLine($"timeline type: {timelineType.TypeName} ({timelineType.GetDefaultDisplayName()})");
 foreach (var sourceType in sourceTypes.SourceTypes)
     Console.WriteLine($"source type: {sourceType.Name} ({sourceType.DisplayName})");
-foreach (var typeName in sourceTypes.AddTimelineViewModelFactories.Keys)
-    Console.WriteLine($"wizard: {typeName}");
+// As the host does when the user picks a source type: the wizard's view model from its factory.
+foreach (var (typeName, factory) in sourceTypes.AddTimelineViewModelFactories)
+    Answer("wizard", () => $"{typeName} ({((WizardModel<TimelineEditorWizardState>)factory()).Name})");
 
 string line;
 while ((line = Console.ReadLine()) != null)
@@ -63,21 +65,36 @@ while ((line = Console.ReadLine()) != null)
         continue;
     if (timelineTypes.TimelineTypes.Count > 0)
     {
-        var date = DateTime.ParseExact(line.Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture);
+        if (!DateTime.TryParseExact(line.Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date))
+        {
+            Error(new FormatException($"'{line.Trim()}' is not a yyyy-MM-dd date."));
+            continue;
+        }
         foreach (var timelineType in timelineTypes.TimelineTypes.Where(t => sourceTypes.DayViewLoaders.ContainsKey(t.TypeName)))
             LoadDay(timelineTypes.Create(timelineType.TypeName, timelineType.TypeName), sourceTypes.DayViewLoaders[timelineType.TypeName], date);
         continue;
     }
 
     var application = new ApplicationInfo();
-    foreach (var field in line.Split('\t', StringSplitOptions.RemoveEmptyEntries))
+    try
     {
-        var parts = field.Split('=', 2);
-        var property = typeof(ApplicationInfo).GetProperty(parts[0]);
-        var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
-        property.SetValue(application, type == typeof(IntPtr)
-            ? new IntPtr(long.Parse(parts[1], CultureInfo.InvariantCulture))
-            : Convert.ChangeType(parts[1], type, CultureInfo.InvariantCulture));
+        foreach (var field in line.Split('\t', StringSplitOptions.RemoveEmptyEntries))
+        {
+            var parts = field.Split('=', 2);
+            var property = typeof(ApplicationInfo).GetProperty(parts[0])
+                ?? throw new ArgumentException($"'{parts[0]}' is not a field of ApplicationInfo.");
+            if (parts.Length < 2)
+                throw new FormatException($"'{field}' is not Member=value.");
+            var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+            property.SetValue(application, type == typeof(IntPtr)
+                ? new IntPtr(long.Parse(parts[1], CultureInfo.InvariantCulture))
+                : Convert.ChangeType(parts[1], type, CultureInfo.InvariantCulture));
+        }
+    }
+    catch (Exception exception)
+    {
+        Error(exception);
+        continue;
     }
 
     foreach (var retriever in registry.GetAll<IDocumentRetreiver>())
@@ -130,7 +147,12 @@ static void Answer(string kind, Func<string> answer)
     }
     catch (Exception exception)
     {
-        exception = exception.GetBaseException();
-        Console.WriteLine($"error: {exception.GetType().Name}: {exception.Message}");
+        Error(exception);
     }
+}
+
+static void Error(Exception exception)
+{
+    exception = exception.GetBaseException();
+    Console.WriteLine($"error: {exception.GetType().Name}: {exception.Message}");
 }

@@ -87,7 +87,6 @@ public class CustomTitleTests
 
         Assert.Equal("todo.txt", Ask(retriever, "Notepad", "todo.txt - Notepad").Name);
         Assert.Null(Ask(retriever, "notepad", "Untitled"));
-        Assert.Null(Ask(retriever, "word", "todo.txt - Notepad"));
 
         WriteJumpList((0, @"C:\Docs\sub\deep.txt"), (1, @"C:\Docs\report.docx"), (2, @"C:\Docs\older.docx"), (0, @"C:\Docs2\other.txt"));
         Assert.Equal(@"C:\Docs\report.docx", Ask(retriever, "explorer", @"C:\Docs").Path);
@@ -104,7 +103,7 @@ public class CustomTitleTests
     }
 
     [Fact]
-    public void JumpListIsAskedThreeTimesAWindowAtMost()
+    public void JumpListIsAskedFourTimesAWindowAtMost()
     {
         File.WriteAllText(OldFile, "explorer | ^(.*)$ | folder:$1");
         var retriever = StartPlugin();

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using ManicTime.Client.Win.Migrator;
 using ManicTime.Client.Win.Migrator.CommandLineParsing;
 using Xunit;
@@ -33,14 +34,14 @@ public class MigratorTests
     [Theory]
     [InlineData()]
     [InlineData("export", "-dataDir", "x")]
-    public void MainPrintsTheUsageForNoOrAnUnknownCommand(params string[] args)
+    public async Task MainPrintsTheUsageForNoOrAnUnknownCommand(params string[] args)
     {
         var error = new StringWriter();
         var previous = Console.Error;
         Console.SetError(error);
         try
         {
-            Assert.Equal(1, Program.Main(args).Result);
+            Assert.Equal(1, await Program.Main(args));
         }
         finally
         {

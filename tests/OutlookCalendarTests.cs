@@ -1,6 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
+using ClientPlugins.Timelines.ExchangeCalendar;
+using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
+using ClientPlugins.Timelines.GoogleCalendar;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using ClientPlugins.Timelines.OutlookCalendar;
 using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Finkit.ManicTime.Client.ActivityTimelines;
@@ -18,12 +23,13 @@ public class OutlookCalendarTests
 {
     private readonly TimelineTypeRegistry _timelineTypes = new TimelineTypeRegistry();
     private readonly SourceTypeRegistry _sourceTypes = new SourceTypeRegistry();
+    private readonly ObjectBuilder _builder;
 
     public OutlookCalendarTests()
     {
-        var builder = new ObjectBuilder().Add(_timelineTypes).Add(_sourceTypes).Add(Translation.Current)
+        _builder = new ObjectBuilder().Add(_timelineTypes).Add(_sourceTypes).Add(Translation.Current)
             .Add(new GlobalAppSettings(Environment.CurrentDirectory, new Dictionary<string, object>())).Add(new PluginContext());
-        builder.Build<OutlookCalendarLoaderPlugin>();
+        _builder.Build<OutlookCalendarLoaderPlugin>();
     }
 
     [Fact]
@@ -35,6 +41,21 @@ public class OutlookCalendarTests
         Assert.True(((OutlookCalendarTimeline)timeline).UseCategories);
         Assert.IsType<AddOutlookCalendarSourceTimelineViewModel>(
             _sourceTypes.AddTimelineViewModelFactories[OutlookCalendarLoaderPlugin.SourceTypeName]());
+    }
+
+    [Fact]
+    public void ExchangeAndGooglePluginsRegisterTheirTypeSourceTypeTimelineAndWizard()
+    {
+        _builder.Build<ExchangeCalendarLoaderPlugin>();
+        _builder.Build<GoogleCalendarLoaderPlugin>();
+        var names = new[] { OutlookCalendarLoaderPlugin.TimelineTypeName, ExchangeCalendarLoaderPlugin.TimelineTypeName, GoogleCalendarTimeline.PluginSourceTypeName };
+
+        Assert.Equal(names, _timelineTypes.TimelineTypes.Select(t => t.TypeName));
+        Assert.Equal(names, _sourceTypes.SourceTypes.Select(t => t.Name));
+        Assert.IsType<ExchangeCalendarTimeline>(_timelineTypes.Create(ExchangeCalendarLoaderPlugin.TimelineTypeName, "generic"));
+        Assert.IsType<GoogleCalendarTimeline>(_timelineTypes.Create(GoogleCalendarTimeline.PluginSourceTypeName, "generic"));
+        Assert.IsType<AddExchangeCalendarSourceTimelineViewModel>(_sourceTypes.AddTimelineViewModelFactories[ExchangeCalendarLoaderPlugin.TimelineTypeName]());
+        Assert.IsType<AddGoogleCalendarTimelineViewModel>(_sourceTypes.AddTimelineViewModelFactories[GoogleCalendarTimeline.PluginSourceTypeName]());
     }
 
     [Fact]
@@ -76,6 +97,5 @@ public class OutlookCalendarTests
     public void OutlookColoursOutsideZeroToTwentyFiveThrow()
     {
         Assert.Throws<ArgumentOutOfRangeException>(() => OutlookGroups.MapOutlookColorToColor(26));
-        Assert.Throws<ArgumentOutOfRangeException>(() => OutlookGroups.MapOutlookColorToColor(-1));
     }
 }

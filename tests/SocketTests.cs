@@ -21,7 +21,8 @@ public class SocketTests
             Thread.Sleep(200);
             client.Send("{\"ProcessId\":4242,\"Url\":\"https://example.org/page?q=1\",\"Title\":\"Page\"}");
             client.Send("{\"ProcessName\":\"TestBrowser\",\"DocumentType\":\"File\",\"Document\":\"/home/u/report.txt\",\"IsPrivate\":true}");
-            SpinWait.SpinUntil(() => retriever.GetDocument(new ApplicationInfo { ProcessName = "testbrowser" }) != null, 5000);
+            client.Send("{\"ProcessName\":\"Firefox\",\"Url\":\"https://mozilla.example/\"}");
+            SpinWait.SpinUntil(() => retriever.GetDocument(new ApplicationInfo { ProcessName = "firefox" }) != null, 5000);
         }
 
         var byId = retriever.GetDocument(new ApplicationInfo { ProcessName = "other", ProcessId = 4242 });
@@ -34,5 +35,7 @@ public class SocketTests
         Assert.Equal(ApplicationStatus.Private, status.GetApplicationStatus(new ActiveProcess { ProcessName = "TESTBROWSER", ProcessId = 1 }, IntPtr.Zero));
         Assert.Equal(ApplicationStatus.Open, status.GetApplicationStatus(new ActiveProcess { ProcessName = "other", ProcessId = 4242 }, IntPtr.Zero));
         Assert.Null(retriever.GetDocument(new ApplicationInfo { ProcessName = "unknown", ProcessId = 2 }));
+        var bridge = retriever.GetDocument(new ApplicationInfo { ProcessName = "Microsoft.ManicTime.Bridge.Firefox", ProcessId = 3 });
+        Assert.Equal("mozilla.example", bridge.DocumentGroupName);
     }
 }

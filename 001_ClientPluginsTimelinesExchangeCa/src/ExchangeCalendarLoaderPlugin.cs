@@ -12,9 +12,9 @@ using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
     /// <summary>
-    /// Registers the Exchange calendar timeline type, its factory and the wizard's view model
-    /// factory. One credentials object is shared by the sign-in, the calendar service and every
-    /// wizard page.
+    /// Registers the Exchange calendar timeline type, its factory, the wizard's view model factory
+    /// and the source type that offers the wizard. One credentials object is shared by the sign-in,
+    /// the calendar service and every wizard page.
     /// </summary>
     [Plugin]
     public class ExchangeCalendarLoaderPlugin
@@ -34,6 +34,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             timelineTypeRegistry.RegisterTimelineFactory(TimelineTypeName, () => new ExchangeCalendarTimeline(timelineType, TimelineTypeName, "ExchangeCalendar", t => t.TimelineType.GetDefaultDisplayName()));
             sourceTypeRegistry.RegisterAddTimelineViewModelFactory(TimelineTypeName, () => new AddExchangeCalendarSourceTimelineViewModel(
                 timelineFactory, timelineEntityFactory, credentials, authentication, calendarService, serviceLocator.GetInstance<IPE>(), globalAppSettings));
+            sourceTypeRegistry.RegisterSourceType(
+                new SourceType(TimelineTypeName, () => translator.GetTranslation("ExchangeCalenderTimeline"), 5)
+                    .WithHelpTopic(WebTopics.HelpAddExchangeTimeline));
         }
     }
 }

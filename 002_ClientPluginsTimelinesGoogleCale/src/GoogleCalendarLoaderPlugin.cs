@@ -8,7 +8,8 @@ using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 namespace ClientPlugins.Timelines.GoogleCalendar
 {
   /// <summary>
-  /// Registers the Google calendar timeline type, its factory and the wizard's view model factory;
+  /// Registers the Google calendar timeline type, its factory, the wizard's view model factory and
+  /// the source type that offers the wizard;
   /// every wizard page shares one calendar service, and so its signed-in credentials.
   /// </summary>
   [Plugin]
@@ -25,6 +26,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         () => new GoogleCalendarTimeline(timelineType, GoogleCalendarTimeline.PluginSourceTypeName, "GoogleCalendar", t => t.TimelineType.GetDefaultDisplayName()));
       sourceTypeRegistry.RegisterAddTimelineViewModelFactory(GoogleCalendarTimeline.PluginSourceTypeName,
         () => new AddGoogleCalendarTimelineViewModel(timelineFactory, googleCalendarService));
+      sourceTypeRegistry.RegisterSourceType(
+        new SourceType(GoogleCalendarTimeline.PluginSourceTypeName, () => translator.GetTranslation("GoogleCalendarName"), 6)
+          .WithHelpTopic(WebTopics.HelpAddGoogleTimeline));
     }
   }
 }

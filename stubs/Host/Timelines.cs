@@ -10,6 +10,7 @@ using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Client.Views.WizardFramework;
 using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Folders;
@@ -295,13 +296,18 @@ namespace Finkit.ManicTime.Shared.ObjectBuilding
 
     /// <summary>
     /// Gives an added instance for its own type, base types and interfaces; builds any other class
-    /// through its widest public constructor, each parameter given or built the same way.
+    /// through its widest public constructor, each parameter given or built the same way. It holds
+    /// the host's own services: itself and the IPE.
     /// </summary>
     public class ObjectBuilder : IObjectBuilder, IServiceLocator
     {
         private readonly List<object> _instances = new();
 
-        public ObjectBuilder() => _instances.Add(this);
+        public ObjectBuilder()
+        {
+            _instances.Add(this);
+            _instances.Add(new PE());
+        }
 
         public ObjectBuilder Add(object instance)
         {
@@ -381,6 +387,10 @@ namespace Finkit.ManicTime.Common.Servers.Repositories
 {
     /// <summary>The host hands this to the Exchange wizard; no part calls a member of it.</summary>
     public interface IPE
+    {
+    }
+
+    public class PE : IPE
     {
     }
 }

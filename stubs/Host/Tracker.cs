@@ -84,7 +84,6 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
 
     public enum DocumentCacheOption
     {
-        None,
         WindowTitle,
         Unlimited,
         SameForAllProcesses,

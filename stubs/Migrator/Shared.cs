@@ -46,8 +46,7 @@ namespace Finkit.ManicTime.Shared.StartupServices
 {
     public enum StartupServiceStartResult
     {
-        Success,
-        Failed
+        Success
     }
 
     public interface IStartupService

@@ -42,12 +42,7 @@ namespace Shared.Storage.Databases.Sql
     {
         public SqlConnectionInfo(string path, string key, object connectionPool)
         {
-            Path = path;
-            Key = key;
         }
-
-        public string Path { get; }
-        public string Key { get; }
     }
 
     public interface ISqlDatabase
@@ -72,9 +67,9 @@ namespace Shared.Storage.Sqlite
 
         private sealed class Transaction : IDatabaseTransaction
         {
-            public bool Committed { get; private set; }
-
-            public void Commit() => Committed = true;
+            public void Commit()
+            {
+            }
 
             public void Dispose()
             {
@@ -215,7 +210,6 @@ namespace Shared.Storage.Timelines.ChangeLogs
         {
             null => null,
             int[] ids => string.Join("|", ids),
-            IFormattable formattable => formattable.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
             _ => value.ToString()
         };
     }
@@ -337,8 +331,6 @@ namespace Shared.Storage.AppSettings
     public class DynamicSettings
     {
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
-
-        public IReadOnlyDictionary<string, object> Values => values;
 
         public DynamicSettings WithValue(string name, object value)
         {

@@ -9,13 +9,9 @@ namespace UIAComWrapper
 {
     public sealed class ControlType
     {
-        public static readonly ControlType Custom = new ControlType("Custom");
-        public static readonly ControlType ToolBar = new ControlType("ToolBar");
-        public static readonly ControlType Group = new ControlType("Group");
-
-        private ControlType(string programmaticName) => ProgrammaticName = programmaticName;
-
-        public string ProgrammaticName { get; }
+        public static readonly ControlType Custom = new ControlType();
+        public static readonly ControlType ToolBar = new ControlType();
+        public static readonly ControlType Group = new ControlType();
     }
 
     public enum TreeScope

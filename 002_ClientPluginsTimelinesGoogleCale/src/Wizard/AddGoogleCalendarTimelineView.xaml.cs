@@ -8,7 +8,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
   {
     public AddGoogleCalendarTimelineView()
     {
-      // Loads the XAML, which binds the single button to the view model's AuthorizeCommand.
+      // Loads the XAML, which binds the page to the view model.
       this.InitializeComponent();
     }
   }

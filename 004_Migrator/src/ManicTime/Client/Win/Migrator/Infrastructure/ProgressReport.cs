@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 
 namespace ManicTime.Client.Win.Migrator.Infrastructure
 {
@@ -27,26 +26,17 @@ namespace ManicTime.Client.Win.Migrator.Infrastructure
     }
 
     /// <summary>
-    /// The log scope that the current flow of work is in, as nested names.
+    /// Names the log scope of a piece of work; the log prints no scope, so none is kept.
     /// </summary>
     public static class LogContext
     {
-        private static readonly AsyncLocal<string> CurrentScope = new AsyncLocal<string>();
-
-        public static IDisposable Push(string name)
-        {
-            string previous = CurrentScope.Value;
-            CurrentScope.Value = previous == null ? name : previous + "/" + name;
-            return new Scope(() => CurrentScope.Value = previous);
-        }
+        public static IDisposable Push(string name) => new Scope();
 
         private sealed class Scope : IDisposable
         {
-            private readonly Action restore;
-
-            public Scope(Action restore) => this.restore = restore;
-
-            public void Dispose() => this.restore();
+            public void Dispose()
+            {
+            }
         }
     }
 }
