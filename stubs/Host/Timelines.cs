@@ -34,13 +34,7 @@ namespace Finkit.ManicTime.Plugins.Timelines
 
         public string TypeName { get; }
 
-        public bool AllowMultipleInstances { get; private set; }
-
-        public TimelineType WithAllowMultipleInstances(bool allow)
-        {
-            AllowMultipleInstances = allow;
-            return this;
-        }
+        public TimelineType WithAllowMultipleInstances(bool allow) => this;
 
         public string GetDefaultDisplayName() => _getDefaultDisplayName();
     }
