@@ -9,6 +9,7 @@ using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using ClientPlugins.Timelines.OutlookCalendar;
 using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Client.Views.WizardFramework;
 using Finkit.ManicTime.Common.Localization;
@@ -56,6 +57,22 @@ public class OutlookCalendarTests
         Assert.IsType<GoogleCalendarTimeline>(_timelineTypes.Create(GoogleCalendarTimeline.PluginSourceTypeName, "generic"));
         Assert.IsType<AddExchangeCalendarSourceTimelineViewModel>(_sourceTypes.AddTimelineViewModelFactories[ExchangeCalendarLoaderPlugin.TimelineTypeName]());
         Assert.IsType<AddGoogleCalendarTimelineViewModel>(_sourceTypes.AddTimelineViewModelFactories[GoogleCalendarTimeline.PluginSourceTypeName]());
+    }
+
+    [Fact]
+    public void GoogleWizardShowsTheErrorWhenAnEditedTimelinesCalendarsCannotBeLoaded()
+    {
+        _builder.Build<GoogleCalendarLoaderPlugin>();
+        var model = (AddGoogleCalendarTimelineViewModel)_sourceTypes.AddTimelineViewModelFactories[GoogleCalendarTimeline.PluginSourceTypeName]();
+        var timeline = (GoogleCalendarTimeline)_timelineTypes.Create(GoogleCalendarTimeline.PluginSourceTypeName, "generic");
+        timeline.TimelineKey = Guid.NewGuid().ToString();
+        model.State = new TimelineEditorWizardState { EditedTimeline = timeline };
+
+        // Google's sign-in cannot be reached here, so loading the calendar list fails.
+        model.OnViewLoaded(false);
+
+        Assert.True(SpinWait.SpinUntil(() => model.Error != null, TimeSpan.FromSeconds(10)));
+        Assert.False(model.ConnectionSuccessful);
     }
 
     [Fact]

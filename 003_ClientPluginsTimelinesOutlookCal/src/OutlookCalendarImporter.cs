@@ -24,7 +24,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         /// </summary>
         public static Activity[] GetEvents(List<OutlookCalendar> outlookCalendars, bool useCategories, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, TimeSpan dayStartShift)
         {
-            object outlookApplication = null;
+            object outlookApplication = null, calendarSharing = null, outlookNamespace = null, folder = null, folderItems = null, filteredItems = null, appointmentItem = null;
             try
             {
                 try
@@ -53,10 +53,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     outlookApplication = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
                 }
 
-                var calendarSharing = invoke(outlookApplication, "CalendarSharing", System.Reflection.BindingFlags.GetProperty);
+                calendarSharing = invoke(outlookApplication, "CalendarSharing", System.Reflection.BindingFlags.GetProperty);
                 var result = new List<Activity>();
                 var outlookGroups = new OutlookGroups();
-                var outlookNamespace = invoke(outlookApplication, "GetNamespace", System.Reflection.BindingFlags.InvokeMethod, new object[] { "MAPI" });
+                outlookNamespace = invoke(outlookApplication, "GetNamespace", System.Reflection.BindingFlags.InvokeMethod, new object[] { "MAPI" });
 
                 try
                 {
@@ -88,7 +88,6 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                 foreach (var outlookCalendar in outlookCalendars)
                 {
-                    object folder;
                     // A null id means the user's own calendar, the default folder with constant 9;
                     // any other id is resolved as a shared calendar.
                     if (outlookCalendar.OutlookCalendarId == null)
@@ -99,7 +98,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     {
                         folder = invoke(calendarSharing, "GetSharedCalendar", System.Reflection.BindingFlags.InvokeMethod, outlookCalendar.OutlookCalendarId);
                     }
-                    var folderItems = invoke(folder, "Items", System.Reflection.BindingFlags.InvokeMethod);
+                    folderItems = invoke(folder, "Items", System.Reflection.BindingFlags.InvokeMethod);
 
                     var group = getNewGroup();
                     group.Color = outlookCalendar.Color;
@@ -115,9 +114,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     invoke(folderItems, "Sort", System.Reflection.BindingFlags.InvokeMethod, "[Start]", false);
                     invoke(folderItems, "IncludeRecurrences", System.Reflection.BindingFlags.SetProperty, true);
                     // Items.Restrict applies the filter.
-                    var filteredItems = invoke(folderItems, "Restrict", System.Reflection.BindingFlags.InvokeMethod, filter);
+                    filteredItems = invoke(folderItems, "Restrict", System.Reflection.BindingFlags.InvokeMethod, filter);
 
-                    var appointmentItem = invoke(filteredItems, "GetFirst", System.Reflection.BindingFlags.InvokeMethod);
+                    appointmentItem = invoke(filteredItems, "GetFirst", System.Reflection.BindingFlags.InvokeMethod);
 
                     // Subject groups are keyed in lower case, so subjects differing only by case
                     // share one group, named after the first spelling seen.
@@ -188,25 +187,26 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         }
 
                         // Each item is released before fetching the next so COM references do not
-                        // pile up during the loop.
+                        // pile up during the loop; once released it is not released again below.
                         Marshal.ReleaseComObject(appointmentItem);
+                        appointmentItem = null;
                         appointmentItem = invoke(filteredItems, "GetNext", System.Reflection.BindingFlags.InvokeMethod);
                     }
+                    Marshal.ReleaseComObject(filteredItems);
                     Marshal.ReleaseComObject(folderItems);
                     Marshal.ReleaseComObject(folder);
+                    filteredItems = folderItems = folder = null;
                 }
-
-                Marshal.ReleaseComObject(outlookNamespace);
-                Marshal.ReleaseComObject(calendarSharing);
 
                 return result.ToArray();
             }
             finally
             {
-                // The application object is released even when reading fails, so no extra
-                // reference is left on the mail client.
-                if (outlookApplication != null)
-                    Marshal.ReleaseComObject(outlookApplication);
+                // The objects still held, the application last, are released even when reading
+                // fails, so no extra reference is left on the mail client.
+                foreach (var comObject in new[] { appointmentItem, filteredItems, folderItems, folder, outlookNamespace, calendarSharing, outlookApplication })
+                    if (comObject != null)
+                        Marshal.ReleaseComObject(comObject);
             }
         }
 
@@ -242,10 +242,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         /// </summary>
         static void defaultAcount(List<OutlookCalendarFolder> collection, string root, object operationSource, int level)
         {
-            object account = invoke(operationSource, "Accounts", System.Reflection.BindingFlags.InvokeMethod, null);
-            // The loop continues while the lookup keeps returning an object; per-account errors
-            // are logged and skipped.
-            while (account != null)
+            var accounts = (System.Collections.IEnumerable)invoke(operationSource, "Accounts", System.Reflection.BindingFlags.GetProperty);
+            // Each account of the collection is read once; per-account errors are logged and
+            // skipped.
+            foreach (object account in accounts)
                 try
                 {
                     object accountType = invoke(account, "AccountType", System.Reflection.BindingFlags.GetProperty);
@@ -269,8 +269,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 finally
                 {
                     Marshal.ReleaseComObject(account);
-                    account = invoke(operationSource, "Accounts", System.Reflection.BindingFlags.InvokeMethod, null);
                 }
+            Marshal.ReleaseComObject(accounts);
         }
 
         static object invoke(object obj, string name, System.Reflection.BindingFlags flags, params object[] parameterArray)

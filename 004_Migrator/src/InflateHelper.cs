@@ -118,7 +118,7 @@ internal sealed class InflateHelper
                 if (storedRemaining > 0)
                 {
                     int length = Math.Min(count, storedRemaining);
-                    reader.ReadBytes(buffer, offset, length);
+                    length = reader.ReadBytes(buffer, offset, length);
                     window.Write(buffer, offset, length);
                     storedRemaining -= length;
                     count -= length;
@@ -372,10 +372,11 @@ internal sealed class InflateHelper
             bitBuffer = 0u;
         }
 
-        internal void ReadBytes(byte[] buffer, int offset, int count)
+        internal int ReadBytes(byte[] buffer, int offset, int count)
         {
             int read = stream.Read(buffer, offset, count);
             bytePosition += read << 3;
+            return read;
         }
     }
 

@@ -348,9 +348,11 @@ internal partial class MigrationStartupService : IStartupService
 				{
 					Change[] activityChanges = this.MigrateActivities(sourceTimeline.SchemaName, targetTimeline.Schema, batch, migratedFolders, migratedGroups, migratedGroupLists, groupNames, groupsCreateChanges, groupListsCreateChanges, applicationActivities, createChangeRandomSequence, changeId, cancellationToken);
 
-					changeRandomSequence = changeRandomSequence ?? activityChanges.First().Sequence;
-					createChangeRandomSequence = activityChanges.Last().Sequence;
-					changeId = activityChanges.Max(c => c.Id);
+					changeRandomSequence = changeRandomSequence ?? activityChanges.FirstOrDefault()?.Sequence;
+					createChangeRandomSequence = activityChanges.LastOrDefault()?.Sequence ?? createChangeRandomSequence;
+					changeId = activityChanges.Any()
+						? activityChanges.Max(c => c.Id)
+						: changeId;
 
 					EnumerableHelper.Each(activityChanges, handler);
 				}

@@ -166,7 +166,7 @@ internal sealed class Inflater
                 if (storedRemaining > 0)
                 {
                     var length = Math.Min(count, storedRemaining);
-                    reader.ReadBytes(buffer, offset, length);
+                    length = reader.ReadBytes(buffer, offset, length);
                     window.WriteBytes(buffer, offset, length);
                     storedRemaining -= length;
                     count -= length;
@@ -518,12 +518,14 @@ internal sealed class Inflater
         /// <param name="buffer">The buffer to read into.</param>
         /// <param name="offset">The position in the buffer to begin storing at.</param>
         /// <param name="count">The number of bytes to read.</param>
-        internal void ReadBytes(byte[] buffer, int offset, int count)
+        /// <returns>The number of bytes actually read.</returns>
+        internal int ReadBytes(byte[] buffer, int offset, int count)
         {
             var read = stream.Read(buffer, offset, count);
             // The shift by 3 turns the byte count into bits, matching the unit of position. It
             // uses the bytes actually returned, which may be fewer than requested.
             position += read << 3;
+            return read;
         }
     }
 
@@ -576,7 +578,7 @@ internal sealed class Inflater
             totalWritten += count;
             if (count >= windowSize)
             {
-                Array.Copy(data, offset, buffer, 0, windowSize);
+                Array.Copy(data, offset + count - windowSize, buffer, 0, windowSize);
                 end = 0;
                 return;
             }

@@ -151,7 +151,7 @@ internal sealed class Inflater
                 if (storedRemaining > 0)
                 {
                     int length = Math.Min(count, storedRemaining);
-                    reader.ReadBytes(buffer, offset, length);
+                    length = reader.ReadBytes(buffer, offset, length);
                     window.Write(buffer, offset, length);
                     storedRemaining -= length;
                     count -= length;
@@ -455,11 +455,12 @@ internal sealed class Inflater
             bitBuffer = 0u;
         }
 
-        internal void ReadBytes(byte[] buffer, int offset, int count)
+        internal int ReadBytes(byte[] buffer, int offset, int count)
         {
             int read = stream.Read(buffer, offset, count);
             // position is kept in bits, so the byte count is multiplied by 8.
             position += read << 3;
+            return read;
         }
     }
 

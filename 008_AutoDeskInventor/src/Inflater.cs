@@ -121,7 +121,7 @@ internal sealed class Inflater
                 if (storedRemaining > 0)
                 {
                     int length = Math.Min(count, storedRemaining);
-                    bits.ReadBytes(buffer, offset, length);
+                    length = bits.ReadBytes(buffer, offset, length);
                     window.Write(buffer, offset, length);
                     storedRemaining -= length;
                     count -= length;
@@ -400,12 +400,13 @@ internal sealed class Inflater
             buffer = 0u;
         }
 
-        internal void ReadBytes(byte[] target, int offset, int count)
+        internal int ReadBytes(byte[] target, int offset, int count)
         {
             int read = stream.Read(target, offset, count);
             // Stream.Read may return fewer bytes than asked for. The position grows by the bytes
-            // actually read, times 8.
+            // actually read, times 8, and the caller goes on with that count.
             bytePosition += read << 3;
+            return read;
         }
     }
 
@@ -437,7 +438,7 @@ internal sealed class Inflater
 
             if (count >= size)
             {
-                Array.Copy(source, offset, data, 0, size);
+                Array.Copy(source, offset + count - size, data, 0, size);
                 position = 0;
                 return;
             }

@@ -49,9 +49,18 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 				MaxEntriesReturnedSpecified = true
 			};
 
-			// Get the calendar items
-			var items = GetAppointmentsFromFolder(client, calendarView);
-			return items;
+			// Get the calendar items; the channel is closed after the call, or aborted when it failed
+			try
+			{
+				var items = GetAppointmentsFromFolder(client, calendarView);
+				client.Close();
+				return items;
+			}
+			catch
+			{
+				client.Abort();
+				throw;
+			}
 		}
 
 		/// <summary>

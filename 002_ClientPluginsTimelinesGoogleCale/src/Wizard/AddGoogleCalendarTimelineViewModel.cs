@@ -145,8 +145,16 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
       {
         this.Title = string.IsNullOrEmpty(this.State.EditedTimeline.DisplayName) ? Translation.Current["GoogleCalendarName"] : this.State.EditedTimeline.DisplayName;
         // An edited timeline already has stored credentials under its TimelineKey, so the list is
-        // loaded directly and signing in again is disabled.
-        await this.GetCalendarList();
+        // loaded directly and signing in again is disabled. Nothing awaits this method, so a
+        // failure is shown through Error, as in GetCredentials.
+        try
+        {
+          await this.GetCalendarList();
+        }
+        catch (Exception ex)
+        {
+          this.Error = ex;
+        }
         this.AuthorizeCommand.CanExecute = false;
       }
       else
@@ -157,6 +165,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
     {
       this.IsRefreshing = true;
       this.ShowCancelButton = true;
+      // A new attempt starts without the error of the last one.
+      this.error = (Exception) null;
+      this.OnPropertyChanged("Error");
       try
       {
         // Kept in a field so OnCancel can cancel the sign-in while it runs.
@@ -254,7 +265,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
       editedTimeline.DisplayName = !string.IsNullOrEmpty(this.Title) ? this.Title : Translation.Current["GoogleCalendarName"];
       // Fixed refresh interval, applied to new and edited timelines alike.
       editedTimeline.UpdateInterval = TimeSpan.FromMinutes(10.0);
-      GoogleCalendarListItem[] array = ((IEnumerable<GoogleCalendarListItem>) this.CalendarList).Where<GoogleCalendarListItem>((Func<GoogleCalendarListItem, bool>) (x => x.IsChecked)).ToArray<GoogleCalendarListItem>();
+      GoogleCalendarListItem[] array = ((IEnumerable<GoogleCalendarListItem>) this.CalendarList ?? Enumerable.Empty<GoogleCalendarListItem>()).Where<GoogleCalendarListItem>((Func<GoogleCalendarListItem, bool>) (x => x.IsChecked)).ToArray<GoogleCalendarListItem>();
       // At least one calendar must be ticked; otherwise an error is shown and the wizard stays on
       // this page.
       if (!((IEnumerable<GoogleCalendarListItem>) array).Any<GoogleCalendarListItem>())

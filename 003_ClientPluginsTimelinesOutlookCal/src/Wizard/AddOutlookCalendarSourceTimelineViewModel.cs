@@ -176,7 +176,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
             return Task.Run(() => Application.Current.Dispatcher.Invoke(() =>
             {
                 if (String.IsNullOrEmpty(this.UpdateInterval)
-                    || !int.TryParse(this.UpdateInterval, out var temp))
+                    || !int.TryParse(this.UpdateInterval, out var temp)
+                    || temp <= 0)
                 {
                     this.UpdateInterval = "300";
                 }

@@ -27,11 +27,12 @@ namespace Plugins.Visio
 		private DocumentInfo GetDocumentInfo()
 		{
 			dynamic visio = null;
+			dynamic document = null;
 			try
 			{
 				// Attaches to the already running instance through COM rather than starting one.
 				visio = ReflectionDynamicWrapperExtension.GetActiveObject("Visio.Application");
-				dynamic document = ReflectionDynamicWrapperExtension.AsReflectionDynamic(visio).ActiveDocument;
+				document = ReflectionDynamicWrapperExtension.AsReflectionDynamic(visio).ActiveDocument;
 				dynamic fullName = ReflectionDynamicWrapperExtension.AsReflectionDynamic(document).FullName;
 				// An unsaved drawing or no open drawing yields no document, so nothing is
 				// reported.
@@ -49,8 +50,9 @@ namespace Plugins.Visio
 			}
 			finally
 			{
-				// Releases only the application object; the document reference is not released
-				// here.
+				// Releases the document reference, then the application object.
+				if (document != null)
+					Marshal.ReleaseComObject(document);
 				if (visio != null)
 					Marshal.ReleaseComObject(visio);
 			}
