@@ -4,33 +4,33 @@ using System;
 // nothing here decodes: every table and builder throws NotSupportedException.
 internal sealed class HuffmanNode
 {
-    public bool a;
-    public HuffmanNode b;
-    public HuffmanNode i;
-    public int d;
+    public bool IsLeaf;
+    public HuffmanNode One;
+    public HuffmanNode Zero;
+    public int Value;
 }
 
 internal struct HuffmanEntry
 {
-    public int d;
+    public int Length;
 }
 
 internal sealed class HuffmanTable
 {
-    public HuffmanNode a;
-    public HuffmanNode d;
+    public HuffmanNode LiteralTree;
+    public HuffmanNode DistanceTree;
 }
 
 internal static class InflateTables
 {
-    public static HuffmanTable l => throw new NotSupportedException();
-    public static int[] fx => throw new NotSupportedException();
-    public static int[] h => throw new NotSupportedException();
-    public static int[] m => throw new NotSupportedException();
+    public static HuffmanTable FixedTable => throw new NotSupportedException();
+    public static int[] DistanceBase => throw new NotSupportedException();
+    public static int[] DistanceExtraBits => throw new NotSupportedException();
+    public static int[] CodeLengthOrder => throw new NotSupportedException();
 
-    public static HuffmanTable ae(HuffmanEntry[] literals, HuffmanEntry[] distances) => throw new NotSupportedException();
-    public static void ah(int symbol, out int baseLength, out int extraBits) => throw new NotSupportedException();
-    public static HuffmanEntry[] ac(int[] lengths) => throw new NotSupportedException();
-    public static HuffmanNode af(HuffmanEntry[] entries) => throw new NotSupportedException();
-    public static void ad(HuffmanEntry[] entries) => throw new NotSupportedException();
+    public static HuffmanTable BuildTable(HuffmanEntry[] literals, HuffmanEntry[] distances) => throw new NotSupportedException();
+    public static void GetLengthBase(int symbol, out int baseLength, out int extraBits) => throw new NotSupportedException();
+    public static HuffmanEntry[] CreateEntries(int[] lengths) => throw new NotSupportedException();
+    public static HuffmanNode BuildTree(HuffmanEntry[] entries) => throw new NotSupportedException();
+    public static void AssignCodes(HuffmanEntry[] entries) => throw new NotSupportedException();
 }

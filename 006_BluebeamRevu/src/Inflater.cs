@@ -125,7 +125,7 @@ internal sealed class Inflater
             else if (blockType == FixedBlock)
             {
                 storedRemaining = 0;
-                table = InflateTables.l;
+                table = InflateTables.FixedTable;
                 blockDone = false;
             }
             else if (blockType == DynamicBlock)
@@ -134,7 +134,7 @@ internal sealed class Inflater
                 HuffmanEntry[] distanceEntries;
                 ReadDynamicTrees(reader, out literalEntries, out distanceEntries);
                 storedRemaining = 0;
-                table = InflateTables.ae(literalEntries, distanceEntries);
+                table = InflateTables.BuildTable(literalEntries, distanceEntries);
                 blockDone = false;
             }
 
@@ -169,7 +169,7 @@ internal sealed class Inflater
 
                 while (count > 0)
                 {
-                    int symbol = DecodeSymbol(reader, table.a);
+                    int symbol = DecodeSymbol(reader, table.LiteralTree);
                     blockDone = symbol == EndOfBlock;
                     if (blockDone)
                     {
@@ -185,7 +185,7 @@ internal sealed class Inflater
                     else if (symbol <= MaxLengthSymbol)
                     {
                         int length = ReadLength(reader, symbol);
-                        int distance = ReadDistance(reader, table.d);
+                        int distance = ReadDistance(reader, table.DistanceTree);
                         // The distance must be positive, fit in the window, and not reach before
                         // the first byte ever written.
                         if (distance <= 0 || distance > window.size || distance > window.totalWritten)
@@ -256,21 +256,21 @@ internal sealed class Inflater
 
         private static int DecodeSymbol(BitReader bits, HuffmanNode node)
         {
-            while (node != null && !node.a)
+            while (node != null && !node.IsLeaf)
             {
-                // Walks one bit per tree level until a leaf is reached. A 1 bit takes b and a 0
-                // bit takes i.
-                node = bits.ReadBits(1) > 0 ? node.b : node.i;
+                // Walks one bit per tree level until a leaf is reached. A 1 bit takes One and a 0
+                // bit takes Zero.
+                node = bits.ReadBits(1) > 0 ? node.One : node.Zero;
             }
 
-            return node.d;
+            return node.Value;
         }
 
         private static int ReadLength(BitReader bits, int symbol)
         {
             int baseLength;
             int extraBits;
-            InflateTables.ah(symbol, out baseLength, out extraBits);
+            InflateTables.GetLengthBase(symbol, out baseLength, out extraBits);
             if (extraBits > 0)
             {
                 return baseLength + bits.ReadBits(extraBits);
@@ -282,8 +282,8 @@ internal sealed class Inflater
         private static int ReadDistance(BitReader bits, HuffmanNode tree)
         {
             int code = DecodeSymbol(bits, tree);
-            int baseDistance = InflateTables.fx[code];
-            int extraBits = InflateTables.h[code];
+            int baseDistance = InflateTables.DistanceBase[code];
+            int extraBits = InflateTables.DistanceExtraBits[code];
             if (extraBits <= 0)
             {
                 return baseDistance;
@@ -299,7 +299,7 @@ internal sealed class Inflater
             int literalCount = bits.ReadBits(5) + 257;
             int distanceCount = bits.ReadBits(5) + 1;
             int codeLengthCount = bits.ReadBits(4) + 4;
-            int[] order = InflateTables.m;
+            int[] order = InflateTables.CodeLengthOrder;
             int[] codeLengthLengths = new int[19];
 
             for (int i = 0; i < codeLengthCount; i++)
@@ -309,7 +309,7 @@ internal sealed class Inflater
                 codeLengthLengths[order[i]] = bits.ReadBits(3);
             }
 
-            HuffmanNode codeLengthTree = InflateTables.af(InflateTables.ac(codeLengthLengths));
+            HuffmanNode codeLengthTree = InflateTables.BuildTree(InflateTables.CreateEntries(codeLengthLengths));
             // Literal and distance lengths are read as one run, so a repeat code may span the
             // boundary between them.
             int[] lengths = ReadCodeLengths(bits, codeLengthTree, literalCount + distanceCount);
@@ -317,18 +317,18 @@ internal sealed class Inflater
             literalEntries = new HuffmanEntry[literalCount];
             for (int i = 0; i < literalCount; i++)
             {
-                literalEntries[i].d = lengths[i];
+                literalEntries[i].Length = lengths[i];
             }
 
-            InflateTables.ad(literalEntries);
+            InflateTables.AssignCodes(literalEntries);
 
             distanceEntries = new HuffmanEntry[distanceCount];
             for (int i = 0; i < distanceCount; i++)
             {
-                distanceEntries[i].d = lengths[i + literalCount];
+                distanceEntries[i].Length = lengths[i + literalCount];
             }
 
-            InflateTables.ad(distanceEntries);
+            InflateTables.AssignCodes(distanceEntries);
         }
 
         private static int[] ReadCodeLengths(BitReader bits, HuffmanNode tree, int count)
