@@ -88,7 +88,7 @@ internal class AssemblyResolver
 
     private static Assembly LoadAssembly(Stream stream)
     {
-        BinaryReader reader = new BinaryReader((Stream)StreamWrapper.bn(stream));
+        BinaryReader reader = new BinaryReader(StreamWrapper.Unpack(stream));
 
         int count = reader.ReadInt32() ^ 84871176;
         string[] names = new string[count];

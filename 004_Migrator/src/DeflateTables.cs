@@ -34,5 +34,5 @@ internal static class DeflateTables
 
 internal static class StreamWrapper
 {
-	public static MemoryStream bn(Stream stream) => throw new NotSupportedException("The hidden resource is not unpacked in this build.");
+	public static MemoryStream Unpack(Stream stream) => throw new NotSupportedException("The hidden resource is not unpacked in this build.");
 }

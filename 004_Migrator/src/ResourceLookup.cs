@@ -26,7 +26,7 @@ internal class ResourceLookup
 
     public static Array DeserializeArray(byte[] data)
     {
-        using (MemoryStream stream = StreamWrapper.bn(new MemoryStream(data)))
+        using (MemoryStream stream = StreamWrapper.Unpack(new MemoryStream(data)))
         {
             return ResourceTables.ReadArray(stream);
         }
@@ -60,7 +60,7 @@ internal class ResourceLookup
 
         private ResourceTables()
         {
-            Stream stream = StreamWrapper.bn(Assembly.GetExecutingAssembly().GetManifestResourceStream(nameProvider()));
+            Stream stream = StreamWrapper.Unpack(Assembly.GetExecutingAssembly().GetManifestResourceStream(nameProvider()));
             Load(stream);
         }
 

@@ -37,7 +37,7 @@ internal static class InflateTables
     public static void AssignCodes(LengthEntry[] entries) => throw new NotSupportedException();
 }
 
-internal static class q
+internal static class StreamWrapper
 {
-    public static Stream bn(Stream stream) => throw new NotSupportedException("The hidden string resource is not unpacked in this build.");
+    public static Stream Unpack(Stream stream) => throw new NotSupportedException("The hidden string resource is not unpacked in this build.");
 }

@@ -23,9 +23,9 @@ internal sealed class Strings
 
 		private StringTable()
 		{
-			// Opens the resource named by Decoder(0) and wraps the stream with q.bn before reading
-			// entries.
-			Stream stream = q.bn(Assembly.GetExecutingAssembly().GetManifestResourceStream(Decoder(0)));
+			// Opens the resource named by Decoder(0) and unpacks the stream with StreamWrapper.Unpack
+			// before reading entries.
+			Stream stream = StreamWrapper.Unpack(Assembly.GetExecutingAssembly().GetManifestResourceStream(Decoder(0)));
 			BinaryReader binaryReader = new BinaryReader(stream);
 			_strings = new Dictionary<int, string>();
 			long num = stream.Length;
