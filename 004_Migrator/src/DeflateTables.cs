@@ -18,6 +18,19 @@ internal sealed class HuffmanTrees
 	public HuffmanNode Distances;
 }
 
+/// <summary>
+/// Start position paired with a depth, which holds the code length.
+/// </summary>
+internal struct HuffmanCode
+{
+	/// <summary>
+	/// Fields are mutable; assigning a HuffmanCode copies both, and default is zero.
+	/// </summary>
+	public int Start;
+
+	public int Depth;
+}
+
 internal static class DeflateTables
 {
 	public static HuffmanTrees FixedTrees => throw new NotSupportedException();
@@ -25,11 +38,11 @@ internal static class DeflateTables
 	public static int[] DistanceExtraBits => throw new NotSupportedException();
 	public static int[] CodeLengthOrder => throw new NotSupportedException();
 
-	public static HuffmanTrees CreateTrees(Span[] literals, Span[] distances) => throw new NotSupportedException();
+	public static HuffmanTrees CreateTrees(HuffmanCode[] literals, HuffmanCode[] distances) => throw new NotSupportedException();
 	public static void GetLengthBase(int symbol, out int baseLength, out int extraBits) => throw new NotSupportedException();
-	public static Span[] FromLengths(int[] lengths) => throw new NotSupportedException();
-	public static HuffmanNode BuildTree(Span[] spans) => throw new NotSupportedException();
-	public static void AssignCodes(Span[] spans) => throw new NotSupportedException();
+	public static HuffmanCode[] FromLengths(int[] lengths) => throw new NotSupportedException();
+	public static HuffmanNode BuildTree(HuffmanCode[] codes) => throw new NotSupportedException();
+	public static void AssignCodes(HuffmanCode[] codes) => throw new NotSupportedException();
 }
 
 internal static class StreamWrapper

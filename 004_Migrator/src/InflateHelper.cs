@@ -97,8 +97,8 @@ internal sealed class InflateHelper
             }
             else if (blockType == DynamicBlock)
             {
-                Span[] literals;
-                Span[] distances;
+                HuffmanCode[] literals;
+                HuffmanCode[] distances;
                 ReadDynamicTrees(reader, out literals, out distances);
                 storedRemaining = 0;
                 trees = DeflateTables.CreateTrees(literals, distances);
@@ -241,7 +241,7 @@ internal sealed class InflateHelper
             return baseDistance + extra;
         }
 
-        private void ReadDynamicTrees(BitReader reader, out Span[] literals, out Span[] distances)
+        private void ReadDynamicTrees(BitReader reader, out HuffmanCode[] literals, out HuffmanCode[] distances)
         {
             // 5 bits give 257 to 288 literal/length codes, 5 bits give 1 to 32 distance codes, and
             // 4 bits give 4 to 19 code-length codes.
@@ -260,14 +260,14 @@ internal sealed class InflateHelper
             HuffmanNode codeLengthTree = DeflateTables.BuildTree(DeflateTables.FromLengths(codeLengths));
             int[] lengths = ReadCodeLengths(reader, codeLengthTree, literalCount + distanceCount);
 
-            literals = new Span[literalCount];
+            literals = new HuffmanCode[literalCount];
             for (int i = 0; i < literalCount; i++)
             {
                 literals[i].Depth = lengths[i];
             }
             DeflateTables.AssignCodes(literals);
 
-            distances = new Span[distanceCount];
+            distances = new HuffmanCode[distanceCount];
             for (int i = 0; i < distanceCount; i++)
             {
                 distances[i].Depth = lengths[i + literalCount];

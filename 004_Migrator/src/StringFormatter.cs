@@ -11,19 +11,6 @@ internal interface IStringFormatter
 }
 
 /// <summary>
-/// Start position paired with a depth.
-/// </summary>
-internal struct Span
-{
-	/// <summary>
-	/// Fields are mutable; assigning a Span copies both, and default is zero.
-	/// </summary>
-	public int Start;
-
-	public int Depth;
-}
-
-/// <summary>
 /// Labels as they are; names and paths in double quotes.
 /// </summary>
 internal class StringFormatter : IStringFormatter
