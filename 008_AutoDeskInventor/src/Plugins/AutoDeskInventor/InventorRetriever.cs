@@ -49,29 +49,29 @@ namespace Plugins.AutoDeskInventor
 				application = Activator.CreateInstance(Type.GetTypeFromProgID(Strings.Lookup(8537)));
 				// Dynamic chain: a static call on ReflectionDynamicWrapperExtension with the
 				// application object, then a member read from its result.
-				object document = GetMember(CallSiteCache.GetDocumentSite, InvokeStatic(CallSiteCache.GetNameSite, typeof(ReflectionDynamicWrapperExtension), application));
-				// The same static method (same looked-up name as line 36) is applied to the
-				// document, then a member read yields the path object.
-				object path = GetMember(CallSiteCache.GetApplicationSite, InvokeStatic(CallSiteCache.GetPathSite, typeof(ReflectionDynamicWrapperExtension), document));
+				object document = GetMember(CallSiteCache.GetDocumentSite, InvokeStatic(CallSiteCache.WrapApplicationSite, typeof(ReflectionDynamicWrapperExtension), application));
+				// The same static method (same looked-up name as WrapApplicationSite) is applied to
+				// the document, then a member read yields the path object.
+				object path = GetMember(CallSiteCache.GetPathSite, InvokeStatic(CallSiteCache.WrapDocumentSite, typeof(ReflectionDynamicWrapperExtension), document));
 				// A static string method is called on the path; when its result is true, no
 				// DocumentInfo is reported.
-				if (IsTrue(CallSiteCache.IsTrueSite, InvokeStatic(CallSiteCache.GetStringSite, typeof(string), path)))
+				if (IsTrue(CallSiteCache.IsTrueSite, InvokeStatic(CallSiteCache.CheckPathSite, typeof(string), path)))
 				{
 					return null;
 				}
-				DocumentInfo documentInfo2 = new DocumentInfo();
+				DocumentInfo documentInfo = new DocumentInfo();
 				// Name comes from a static Path method applied to the path; a non-string result
 				// fails in the dynamic conversion.
-				documentInfo2.DocumentName = ConvertToString(CallSiteCache.ToStringSite, InvokeStatic(CallSiteCache.GetFileSite, typeof(Path), path));
-				documentInfo2.DocumentPath = ConvertToString(CallSiteCache.ToStringNameSite, path);
-				documentInfo2.DocumentIconUrl = Strings.Lookup(8617);
-				return documentInfo2;
+				documentInfo.DocumentName = ConvertToString(CallSiteCache.NameToStringSite, InvokeStatic(CallSiteCache.NameFromPathSite, typeof(Path), path));
+				documentInfo.DocumentPath = ConvertToString(CallSiteCache.PathToStringSite, path);
+				documentInfo.DocumentIconUrl = Strings.Lookup(8617);
+				return documentInfo;
 			}
 			finally
 			{
 				// Evaluates application != null dynamically; it stays null when CreateInstance or
 				// GetTypeFromProgID fails, and then the release is skipped.
-				if (IsTrue(CallSiteCache.IsDisposedSite, CallSiteCache.InvokeSite.Target(CallSiteCache.InvokeSite, application, null)))
+				if (IsTrue(CallSiteCache.IsNotNullSite, CallSiteCache.NotNullSite.Target(CallSiteCache.NotNullSite, application, null)))
 				{
 					// Calls a static Marshal method, with its name looked up, on the COM object so
 					// the reference is not left alive until finalization.
@@ -106,35 +106,35 @@ namespace Plugins.AutoDeskInventor
 		/// </summary>
 		private static class CallSiteCache
 		{
-			public static readonly CallSite<Func<CallSite, Type, object, object>> GetNameSite = CreateStaticInvoke(Strings.Lookup(8565));
+			public static readonly CallSite<Func<CallSite, Type, object, object>> WrapApplicationSite = CreateStaticInvoke(Strings.Lookup(8565));
 
 			public static readonly CallSite<Func<CallSite, object, object>> GetDocumentSite = CreateGetMember(Strings.Lookup(8550));
 
-			public static readonly CallSite<Func<CallSite, Type, object, object>> GetPathSite = CreateStaticInvoke(Strings.Lookup(8565));
+			public static readonly CallSite<Func<CallSite, Type, object, object>> WrapDocumentSite = CreateStaticInvoke(Strings.Lookup(8565));
 
-			public static readonly CallSite<Func<CallSite, object, object>> GetApplicationSite = CreateGetMember(Strings.Lookup(8562));
+			public static readonly CallSite<Func<CallSite, object, object>> GetPathSite = CreateGetMember(Strings.Lookup(8562));
 
-			public static readonly CallSite<Func<CallSite, Type, object, object>> GetStringSite = CreateStaticInvoke(Strings.Lookup(8583));
+			public static readonly CallSite<Func<CallSite, Type, object, object>> CheckPathSite = CreateStaticInvoke(Strings.Lookup(8583));
 
 			public static readonly CallSite<Func<CallSite, object, bool>> IsTrueSite = CreateIsTrue();
 
-			public static readonly CallSite<Func<CallSite, Type, object, object>> GetFileSite = CreateStaticInvoke(Strings.Lookup(8597));
+			public static readonly CallSite<Func<CallSite, Type, object, object>> NameFromPathSite = CreateStaticInvoke(Strings.Lookup(8597));
 
-			public static readonly CallSite<Func<CallSite, object, string>> ToStringSite = CreateToString();
+			public static readonly CallSite<Func<CallSite, object, string>> NameToStringSite = CreateToString();
 
-			public static readonly CallSite<Func<CallSite, object, string>> ToStringNameSite = CreateToString();
+			public static readonly CallSite<Func<CallSite, object, string>> PathToStringSite = CreateToString();
 
 			/// <summary>
 			/// Binds "arg != null". The second argument is flagged Constant so it binds as a
 			/// literal null.
 			/// </summary>
-			public static readonly CallSite<Func<CallSite, object, object, object>> InvokeSite = CallSite<Func<CallSite, object, object, object>>.Create(Binder.BinaryOperation(CSharpBinderFlags.None, ExpressionType.NotEqual, typeof(InventorRetriever), new[]
+			public static readonly CallSite<Func<CallSite, object, object, object>> NotNullSite = CallSite<Func<CallSite, object, object, object>>.Create(Binder.BinaryOperation(CSharpBinderFlags.None, ExpressionType.NotEqual, typeof(InventorRetriever), new[]
 			{
 				CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
 				CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.Constant, null)
 			}));
 
-			public static readonly CallSite<Func<CallSite, object, bool>> IsDisposedSite = CreateIsTrue();
+			public static readonly CallSite<Func<CallSite, object, bool>> IsNotNullSite = CreateIsTrue();
 
 			public static readonly CallSite<Action<CallSite, Type, object>> InvokeMarshalSite = CallSite<Action<CallSite, Type, object>>.Create(Binder.InvokeMember(CSharpBinderFlags.ResultDiscarded, Strings.Lookup(8633), null, typeof(InventorRetriever), StaticArguments()));
 
