@@ -7,11 +7,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar
   {
     public override ValidationResult Validate(object value, CultureInfo cultureInfo)
     {
-      var result = new ValidationResult(true, (object) null);
+      var result = new ValidationResult(true, null);
       // Null and an empty string both fail; text of only whitespace has a length above zero and
       // passes.
       if (value == null || value.ToString().Length == 0)
-        result = new ValidationResult(false, (object) ClientPluginResources.RequiredFieldMsg);
+        result = new ValidationResult(false, ClientPluginResources.RequiredFieldMsg);
       return result;
     }
   }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Windows;
 using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Client.Views;
@@ -135,7 +134,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
       this.HelpTopic = WebTopics.HelpAddGoogleTimeline;
       // The async lambda runs fire-and-forget; GetCredentials catches its own failures so none
       // escape unobserved.
-      this.AuthorizeCommand = new DelegateCommand((Action) (async () => await this.GetCredentials()));
+      this.AuthorizeCommand = new DelegateCommand(async () => await this.GetCredentials());
     }
 
     public override async void OnViewLoaded(bool isReloaded)
@@ -166,7 +165,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
       this.IsRefreshing = true;
       this.ShowCancelButton = true;
       // A new attempt starts without the error of the last one.
-      this.error = (Exception) null;
+      this.error = null;
       this.OnPropertyChanged("Error");
       try
       {
@@ -174,12 +173,12 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         this.cancellationTokenSource = new CancellationTokenSource();
         await this.GetCredentialsInternalAsync(this.googleAuthorizationId, this.cancellationTokenSource.Token);
       }
-      catch (OperationCanceledException ex)
+      catch (OperationCanceledException)
       {
       }
       catch (Exception ex)
       {
-        this.credential = (UserCredential) null;
+        this.credential = null;
         this.Error = ex;
       }
       finally
@@ -187,7 +186,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         this.ShowCancelButton = false;
         this.IsRefreshing = false;
         // Cleared so a later OnCancel does nothing once sign-in is over.
-        this.cancellationTokenSource = (CancellationTokenSource) null;
+        this.cancellationTokenSource = null;
       }
       try
       {
@@ -221,12 +220,12 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
       // Checks the calendars the edited timeline already shows so the user sees the current
       // selection.
       if (editedTimeline != null && editedTimeline.CalendarsToShow != null)
-        this.CalendarList.Each<GoogleCalendarListItem>((Action<GoogleCalendarListItem>) (c =>
+        this.CalendarList.Each(c =>
         {
-          if (!editedTimeline.CalendarsToShow.Contains<string>(c.Id))
+          if (!editedTimeline.CalendarsToShow.Contains(c.Id))
             return;
           c.IsChecked = true;
-        }));
+        });
       this.CalendarListVisible = true;
     }
 
@@ -242,7 +241,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
     /// UpdateEditedTimelineAndValidateUiInput sets bound properties and may show an error dialog,
     /// so it runs on the UI dispatcher.
     /// </summary>
-    public override async Task<bool> CanMoveToNextPage() => await Task.Factory.StartNew<bool>((Func<bool>) (() => Application.Current.Dispatcher.Invoke<bool>(new Func<bool>(this.UpdateEditedTimelineAndValidateUiInput))));
+    public override async Task<bool> CanMoveToNextPage() => await Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke(this.UpdateEditedTimelineAndValidateUiInput));
 
     private bool UpdateEditedTimelineAndValidateUiInput()
     {
@@ -265,25 +264,25 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
       editedTimeline.DisplayName = !string.IsNullOrEmpty(this.Title) ? this.Title : Translation.Current["GoogleCalendarName"];
       // Fixed refresh interval, applied to new and edited timelines alike.
       editedTimeline.UpdateInterval = TimeSpan.FromMinutes(10.0);
-      GoogleCalendarListItem[] array = ((IEnumerable<GoogleCalendarListItem>) this.CalendarList ?? Enumerable.Empty<GoogleCalendarListItem>()).Where<GoogleCalendarListItem>((Func<GoogleCalendarListItem, bool>) (x => x.IsChecked)).ToArray<GoogleCalendarListItem>();
+      GoogleCalendarListItem[] checkedCalendars = (this.CalendarList ?? Enumerable.Empty<GoogleCalendarListItem>()).Where(x => x.IsChecked).ToArray();
       // At least one calendar must be ticked; otherwise an error is shown and the wizard stays on
       // this page.
-      if (!((IEnumerable<GoogleCalendarListItem>) array).Any<GoogleCalendarListItem>())
+      if (!checkedCalendars.Any())
       {
-        this.Error = (Exception) new ArgumentException("Service account email was not registered to calendars.<br>[Example]<br>  service-account@example.com");
+        this.Error = new ArgumentException("Service account email was not registered to calendars.<br>[Example]<br>  service-account@example.com");
         this.ConnectionStatusVisible = true;
         return false;
       }
-      editedTimeline.CalendarsToShow = ((IEnumerable<GoogleCalendarListItem>) array).Select<GoogleCalendarListItem, string>((Func<GoogleCalendarListItem, string>) (x => x.Id)).ToArray<string>();
+      editedTimeline.CalendarsToShow = checkedCalendars.Select(x => x.Id).ToArray();
       // Only a timeline that was not in State yet is added; an edited one is updated in place.
       if (this.State.EditedTimeline == null)
-        this.State.AddTimeline((Timeline) editedTimeline);
+        this.State.AddTimeline(editedTimeline);
       else
-        this.State.UpdateTimeline((Timeline) editedTimeline);
+        this.State.UpdateTimeline(editedTimeline);
       return true;
     }
 
-    public override WizardModel<TimelineEditorWizardState> GetNextPage() => (WizardModel<TimelineEditorWizardState>) null;
+    public override WizardModel<TimelineEditorWizardState> GetNextPage() => null;
 
     public override bool IsLastPage => true;
 
