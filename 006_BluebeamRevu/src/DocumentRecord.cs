@@ -7,7 +7,7 @@ internal class DocumentRecord
 {
     private readonly string title;
 
-    private readonly string applicationName;
+    private readonly string parentPath;
 
     /// <summary>
     /// Built from raw ticks and used to pick the newest entry among same-named files.
@@ -19,13 +19,13 @@ internal class DocumentRecord
     private readonly string author;
 
     /// <summary>
-    /// Holds the trimmed file name read last in each entry, despite the name.
+    /// The trimmed file name read last in each entry.
     /// </summary>
-    private readonly string applicationPaths;
+    private readonly string fileName;
 
     public string Title => title;
 
-    public string ApplicationName => applicationName;
+    public string ParentPath => parentPath;
 
     public DateTime ModifiedAt => modifiedAt;
 
@@ -33,15 +33,15 @@ internal class DocumentRecord
 
     public string Author => author;
 
-    public string ApplicationPaths => applicationPaths;
+    public string FileName => fileName;
 
-    public DocumentRecord(string title, string applicationName, DateTime modifiedAt, int processIds, string author, string applicationPaths)
+    public DocumentRecord(string title, string parentPath, DateTime modifiedAt, int processIds, string author, string fileName)
     {
         this.title = title;
-        this.applicationName = applicationName;
+        this.parentPath = parentPath;
         this.modifiedAt = modifiedAt;
         this.processIds = processIds;
         this.author = author;
-        this.applicationPaths = applicationPaths;
+        this.fileName = fileName;
     }
 }

@@ -9,10 +9,10 @@ internal static class RecordReader
 		// Header fields are read only to advance the stream; their values are unused.
 		binaryReader.ReadUInt32();
 		binaryReader.ReadInt64();
-		uint num = binaryReader.ReadUInt32();
+		uint count = binaryReader.ReadUInt32();
 		// A count of zero yields an empty array; each entry starts with skipped eight-byte and
 		// one-byte fields.
-		return Enumerable.Range(1, (int)num).Select(delegate(int index)
+		return Enumerable.Range(1, (int)count).Select(delegate(int index)
 		{
 			binaryReader.ReadInt64();
 			binaryReader.ReadByte();
@@ -20,15 +20,15 @@ internal static class RecordReader
 		}).ToArray();
 	}
 
-	private static DocumentRecord ReadRecord(BinaryReader x)
+	private static DocumentRecord ReadRecord(BinaryReader reader)
 	{
 		// Strings are length-prefixed and decoded as UTF-16, matching the Unicode reader.
-		string obj = x.ReadString();
-		string parentPath = x.ReadString();
-		DateTime modificationTime = new DateTime(x.ReadInt64());
-		int index = x.ReadInt32();
-		string subPath = x.ReadString();
-		string fileName = x.ReadString().Trim();
-		return new DocumentRecord(obj, parentPath, modificationTime, index, subPath, fileName);
+		string title = reader.ReadString();
+		string parentPath = reader.ReadString();
+		DateTime modificationTime = new DateTime(reader.ReadInt64());
+		int processIds = reader.ReadInt32();
+		string subPath = reader.ReadString();
+		string fileName = reader.ReadString().Trim();
+		return new DocumentRecord(title, parentPath, modificationTime, processIds, subPath, fileName);
 	}
 }

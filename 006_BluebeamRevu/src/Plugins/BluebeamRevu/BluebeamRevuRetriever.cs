@@ -48,23 +48,21 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
         {
             // The title is reduced to the document name before lookup; a title that matches
             // neither pattern yields null and no document.
-            string text = TrimInternalNumbering(application.WindowTitle);
-            if (text == null)
+            string documentName = TrimInternalNumbering(application.WindowTitle);
+            if (documentName == null)
             {
                 return null;
             }
-            windowHandle = (int)application.WindowHandle;
             InvalidateCacheIfNecessary(windowHandle.Value);
-            windowHandle = (int)application.WindowHandle;
             // The cache lookup runs after InvalidateCacheIfNecessary, which guarantees an entry
             // for this handle, possibly the empty one.
-            ReadOnlyDictionary<string, DocumentRecord> readOnlyDictionary = ((IReadOnlyDictionary<int, ReadOnlyDictionary<string, DocumentRecord>>)cachedFilenames).GetValueOrDefault(windowHandle.Value);
+            ReadOnlyDictionary<string, DocumentRecord> recordsByFileName = ((IReadOnlyDictionary<int, ReadOnlyDictionary<string, DocumentRecord>>)cachedFilenames).GetValueOrDefault(windowHandle.Value);
             DocumentRecord record;
             // A trailing '-' left over from title parsing is removed so the name matches the
             // file-name keys.
-            if (readOnlyDictionary == null || (record = readOnlyDictionary.GetValueOrDefault(text.TrimEnd('-'))) == null)
+            if (recordsByFileName == null || (record = recordsByFileName.GetValueOrDefault(documentName.TrimEnd('-'))) == null)
             {
-                Logger.LogDebug($"Unable to get document from title '{text}'", Array.Empty<object>());
+                Logger.LogDebug($"Unable to get document from title '{documentName}'", Array.Empty<object>());
                 return null;
             }
             return CreateDocumentInfo(record);
@@ -78,17 +76,16 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
 
     private string TrimInternalNumbering(string windowTitle)
     {
-        string input = windowTitle;
-        if (string.IsNullOrEmpty(input))
+        if (string.IsNullOrEmpty(windowTitle))
         {
             return null;
         }
         // Tried first and more specific; when it fails, the looser "name - rest" pattern is used
         // instead.
-        string text = GetMatchedSheetName(@" : (.*?) - .*studio|.* - \[71 -(.*?)studio");
-        if (text != null)
+        string sheetName = GetMatchedSheetName(@" : (.*?) - .*studio|.* - \[71 -(.*?)studio");
+        if (sheetName != null)
         {
-            return text;
+            return sheetName;
         }
         return GetMatchedSheetName(@"(.*?) - ");
 
@@ -97,7 +94,7 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
             Match match;
             try
             {
-                match = Regex.Match(input, pattern);
+                match = Regex.Match(windowTitle, pattern);
             }
             catch (Exception exception)
             {
@@ -111,18 +108,17 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
             }
             // Returns the trimmed text of the first capture group that took part in the match, so
             // an unused alternative's empty group never wins over the one that matched.
-            return match.Groups.Cast<Group>().Skip(1).Where((Group x) => x.Success).Select((Group x) => x.Value.Trim())
+            return match.Groups.Cast<Group>().Skip(1).Where(x => x.Success).Select(x => x.Value.Trim())
                 .FirstOrDefault();
         }
     }
 
     private void InvalidateCacheIfNecessary(int windowHandle)
     {
-        FileInfo fileInfo = new FileInfo(GetDirectoryPath(windowHandle));
-        bool exists = fileInfo.Exists;
+        FileInfo fileInfo = new FileInfo(GetRecoveryRecordsPath(windowHandle));
         // With no file, an empty lookup is stored once so later calls skip the error log; an
         // existing cache is kept as is.
-        if (!exists)
+        if (!fileInfo.Exists)
         {
             if (!cachedFilenames.ContainsKey(windowHandle))
             {
@@ -142,7 +138,7 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
         cachedFilenames[windowHandle] = (from record in ReadRecoveryRecords(fileInfo)
                                          select new
                                          {
-                                             Key = Path.GetFileName(record.ApplicationPaths),
+                                             Key = Path.GetFileName(record.FileName),
                                              Record = record
                                          } into entry
                                          group entry by entry.Key into g
@@ -170,15 +166,14 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
     private DocumentInfo CreateDocumentInfo(DocumentRecord recoveryRecord)
     {
         DocumentInfo documentInfo = new DocumentInfo();
-        documentInfo.Name = recoveryRecord.ApplicationPaths;
-        // ApplicationName holds the parent folder, so joining it with the file name gives the full
-        // path.
-        documentInfo.Path = Path.Combine(recoveryRecord.ApplicationName, recoveryRecord.ApplicationPaths);
+        documentInfo.Name = recoveryRecord.FileName;
+        // The parent folder joined with the file name gives the full path.
+        documentInfo.Path = Path.Combine(recoveryRecord.ParentPath, recoveryRecord.FileName);
         documentInfo.Type = "Revu PDF";
         return documentInfo;
     }
 
-    private string GetDirectoryPath(int windowHandle)
+    private string GetRecoveryRecordsPath(int windowHandle)
     {
         // For handle 42 this is LocalApplicationData\Bluebeam42/Backup/RecoveryRecords.dat.
         return Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), string.Format("Bluebeam{0}/Backup/", windowHandle)), "RecoveryRecords.dat");

@@ -9,6 +9,6 @@ public class PluginRegistrator
     public PluginRegistrator(IServiceRegistry serviceRegistry)
     {
         // One shared instance is registered, so the per-window cache lives as long as the plugin.
-        serviceRegistry.RegisterInstance((IDocumentRetreiver)new BluebeamRevuRetriever());
+        serviceRegistry.RegisterInstance<IDocumentRetreiver>(new BluebeamRevuRetriever());
     }
 }
