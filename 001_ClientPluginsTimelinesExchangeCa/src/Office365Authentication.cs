@@ -29,7 +29,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             publicClientApplication.UserTokenCache.SetAfterAccess(AfterTokenCacheAccess);
             AuthenticationResult authenticationResult = await publicClientApplication
                 .AcquireTokenInteractive(new[] {"user.read"}).ExecuteAsync();
-            credentials.SetGlobalCredentials(authenticationResult, serializedTokenCache, "MsalV3");
+            credentials.SetGlobalCredentials(authenticationResult, serializedTokenCache, MsalV3Format);
         }
         public async Task RefreshTokenSilentlyAsync()
         {
@@ -49,13 +49,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 // Must be set before GetAccountsAsync, which reads the cache; otherwise the new,
                 // empty cache returns no accounts.
                 publicClientApplication.UserTokenCache.SetBeforeAccess(BeforeTokenCacheAccess);
-                var enumerable = await publicClientApplication.GetAccountsAsync().ConfigureAwait(false);
+                var accounts = await publicClientApplication.GetAccountsAsync().ConfigureAwait(false);
                 // Set only after accounts are read, so the serialized cache saved below reflects
                 // the silent acquisition.
                 publicClientApplication.UserTokenCache.SetAfterAccess(AfterTokenCacheAccess);
                 AuthenticationResult authenticationResult = await publicClientApplication
-                    .AcquireTokenSilent(new[] {"user.read"}, enumerable.FirstOrDefault()).ExecuteAsync();
-                credentials.SetGlobalCredentials(authenticationResult, serializedTokenCache, "MsalV3");
+                    .AcquireTokenSilent(new[] {"user.read"}, accounts.FirstOrDefault()).ExecuteAsync();
+                credentials.SetGlobalCredentials(authenticationResult, serializedTokenCache, MsalV3Format);
             }
             catch (Exception ex)
             {
@@ -81,16 +81,16 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     // both failures are only logged, leaving the cache empty.
                     args.TokenCache.DeserializeMsalV3(serializedTokenCache, false);
                 }
-                catch (Exception value)
+                catch (Exception msalException)
                 {
-                    ApplicationLog.WriteError(value);
+                    ApplicationLog.WriteError(msalException);
                     try
                     {
                         args.TokenCache.DeserializeAdalV3(serializedTokenCache);
                     }
-                    catch (Exception value2)
+                    catch (Exception adalException)
                     {
-                        ApplicationLog.WriteError(value2);
+                        ApplicationLog.WriteError(adalException);
                     }
                 }
             }

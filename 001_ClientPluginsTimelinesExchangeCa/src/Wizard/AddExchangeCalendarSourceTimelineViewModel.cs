@@ -116,15 +116,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 		/// </summary>
 		public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory,
 			ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials,
-			Office365Authentication authentication, Office365CalendarService office365CalenderService, IPE iIpe,
+			Office365Authentication authentication, Office365CalendarService office365CalendarService, IPE ipe,
 			GlobalAppSettings globalAppSettings)
 		{
 			this.timelineFactory = timelineFactory;
 			this.timelineEntityFactory = timelineEntityFactory;
 			this.credentials = credentials;
 			this.authentication = authentication;
-			office365Calendar = office365CalenderService;
-			ipe = iIpe;
+			office365Calendar = office365CalendarService;
+			this.ipe = ipe;
 			this.globalAppSettings = globalAppSettings;
 			Name = Finkit.ManicTime.Common.Localization.Translation.Current["ExchangeCalenderTimeline"];
 			Title = Finkit.ManicTime.Common.Localization.Translation.Current["ExchangeCalenderTimeline"];
