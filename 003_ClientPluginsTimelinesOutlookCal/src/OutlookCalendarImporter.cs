@@ -92,7 +92,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     // any other id is resolved as a shared calendar.
                     if (outlookCalendar.OutlookCalendarId == null)
                     {
-                        folder = invoke(outlookNamespace, "GetDefaultFolder", System.Reflection.BindingFlags.InvokeMethod, (object)9);
+                        folder = invoke(outlookNamespace, "GetDefaultFolder", System.Reflection.BindingFlags.InvokeMethod, 9);
                     }
                     else
                     {
@@ -224,7 +224,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 var outlookNamespace = invoke(outlookApplication, "GetNamespace", System.Reflection.BindingFlags.InvokeMethod, new object[] { "MAPI" });
                 var operationSource = invoke(outlookNamespace, "Session", System.Reflection.BindingFlags.GetProperty);
                 var collection = new List<OutlookCalendarFolder>();
-                defaultAcount(collection, "", operationSource, 0);
+                AddAccountFolders(collection, "", operationSource, 0);
                 Marshal.ReleaseComObject(outlookNamespace);
                 Marshal.ReleaseComObject(operationSource);
                 return collection;
@@ -240,7 +240,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         /// Recurses through accounts and delivery stores, building names such as "Parent: Child";
         /// only type 1 accounts are added, with their SMTP address as id.
         /// </summary>
-        static void defaultAcount(List<OutlookCalendarFolder> collection, string root, object operationSource, int level)
+        static void AddAccountFolders(List<OutlookCalendarFolder> collection, string root, object operationSource, int level)
         {
             var accounts = (System.Collections.IEnumerable)invoke(operationSource, "Accounts", System.Reflection.BindingFlags.GetProperty);
             // Each account of the collection is read once; per-account errors are logged and
@@ -259,7 +259,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     // Type 1 accounts are always descended into; others only at depth 0 and 1,
                     // which limits recursion.
                     if ((int)accountType == 1 || level <= 1)
-                        defaultAcount(collection, string.IsNullOrEmpty(root) ? displayName.ToString() : root + ": " + (displayName != null ? displayName.ToString() : null), deliveryStore, level + 1);
+                        AddAccountFolders(collection, string.IsNullOrEmpty(root) ? displayName.ToString() : root + ": " + (displayName != null ? displayName.ToString() : null), deliveryStore, level + 1);
                     Marshal.ReleaseComObject(deliveryStore);
                 }
                 catch (System.Exception ex)

@@ -37,7 +37,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             var timelineType = new TimelineType(pluginContext.Spec, TimelineTypeName, () => translator.GetTranslation(Resources.DEFAULT_OUTLOOK_NAME))
                 .WithAllowMultipleInstances(true);
             timelineTypeRegistry.RegisterTimeline(timelineType);
-            timelineTypeRegistry.RegisterTimelineFactory(TimelineTypeName, () => new OutlookCalendarTimeline(timelineType, TimelineTypeName, Resources.DEFAULT_OUTLOOK_NAME, q => q.TimelineType.GetDefaultDisplayName()));
+            timelineTypeRegistry.RegisterTimelineFactory(TimelineTypeName, () => new OutlookCalendarTimeline(timelineType, TimelineTypeName, Resources.DEFAULT_OUTLOOK_NAME, t => t.TimelineType.GetDefaultDisplayName()));
             timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(TimelineTypeName, () => new SingleGroupActivity());
             sourceTypeRegistry.RegisterDayViewLoader(TimelineTypeName, dayViewLoader);
             sourceTypeRegistry.RegisterAddTimelineViewModelFactory(TimelineTypeName, serviceLocator.GetInstance<AddOutlookCalendarSourceTimelineViewModel>);

@@ -33,8 +33,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 bool? categories = GetPropertyValueOrDefault<bool?>("UseCategories");
                 // A missing setting defaults to true and is written back into the properties on
                 // first read.
-                bool use = categories.HasValue ? categories.Value : UseCategories = true;
-                return use;
+                return categories.HasValue ? categories.Value : UseCategories = true;
             }
             set
             {

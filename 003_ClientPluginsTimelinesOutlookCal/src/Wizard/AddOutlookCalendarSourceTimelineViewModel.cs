@@ -151,8 +151,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
             if (this.OutlookCalendars.Count() == 1)
             {
                 // If there is only one calendar, check it.
-                var calendar = this.OutlookCalendars[0];
-                calendar.IsChecked = true;
+                this.OutlookCalendars[0].IsChecked = true;
             }
 
             if (this.State.EditedTimeline != null)
@@ -176,13 +175,13 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
             return Task.Run(() => Application.Current.Dispatcher.Invoke(() =>
             {
                 if (String.IsNullOrEmpty(this.UpdateInterval)
-                    || !int.TryParse(this.UpdateInterval, out var temp)
-                    || temp <= 0)
+                    || !int.TryParse(this.UpdateInterval, out var interval)
+                    || interval <= 0)
                 {
                     this.UpdateInterval = "300";
                 }
 
-                if (TimelineAction())
+                if (CreateTimeline())
                 {
                     return true;
                 }
@@ -191,7 +190,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
             }));
         }
 
-        private int GetColorHex(string calendarId)
+        private int GetColor(string calendarId)
         {
             if (this.State.EditedTimeline != null)
             {
@@ -208,7 +207,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
             return ColorHelper.RgbValuesToColor(193, 230, 245);
         }
 
-        private bool TimelineAction()
+        private bool CreateTimeline()
         {
             try
             {
@@ -218,7 +217,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                     {
                         Name = x.OutlookCalendarFolder.Name,
                         OutlookCalendarId = x.OutlookCalendarFolder.Id,
-                        Color = GetColorHex(x.OutlookCalendarFolder.Id)
+                        Color = GetColor(x.OutlookCalendarFolder.Id)
                     }).ToList();
 
                 if (calendars.Count() == 0)
