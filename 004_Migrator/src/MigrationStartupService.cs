@@ -145,9 +145,7 @@ internal partial class MigrationStartupService : IStartupService
 		// has finished.
 		Console.CursorVisible = true;
 
-		StartupServiceStartResult result = StartupServiceStartResult.Success;
-
-		return result;
+		return StartupServiceStartResult.Success;
 	}
 
 	public Task StopAsync(CancellationToken cancellationToken)
@@ -796,10 +794,10 @@ internal partial class MigrationStartupService : IStartupService
 		{
 			EnumerableHelper.Each(this.source.GetGroupLists(groupListIds, cancellationToken), x => groupLists[x.Id] = x);
 
-			var missingTimelineIds = groupListIds.Where(x => !groupLists.ContainsKey(x)).ToArray();
-			if (missingTimelineIds.Any())
+			var missingGroupListIds = groupListIds.Where(x => !groupLists.ContainsKey(x)).ToArray();
+			if (missingGroupListIds.Any())
 			{
-				Log.LogDebug($"Missing timelineIds {string.Join(",", missingTimelineIds)}");
+				Log.LogDebug($"Missing timelineIds {string.Join(",", missingGroupListIds)}");
 			}
 		}
 
