@@ -12,8 +12,7 @@ namespace Plugins.Yandex
         /// </summary>
         private static bool GetIsFullscreen(IntPtr handle)
         {
-            var root = AutomationElement.FromHandle(handle);
-            AutomationElement element = root;
+            AutomationElement element = AutomationElement.FromHandle(handle);
             if (element == null)
             {
                 return false;
@@ -25,7 +24,6 @@ namespace Plugins.Yandex
                 return false;
             }
 
-            information = element.Current;
             // A root class name equal to the stored string counts as not fullscreen; any other
             // non-empty name counts as fullscreen.
             return !string.Equals(information.ClassName, ResourceStrings.GetString(32940), StringComparison.OrdinalIgnoreCase);
