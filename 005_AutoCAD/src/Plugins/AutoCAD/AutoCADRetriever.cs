@@ -29,11 +29,11 @@ namespace Plugins.AutoCAD
 
 		private DocumentInfo GetInfo()
 		{
-			dynamic wrapper = null;
+			dynamic autoCad = null;
 			try
 			{
-				wrapper = ComHelper.GetActiveObject("AutoCAD.Application");
-				dynamic activeDocument = ReflectionDynamicWrapperExtension.AsReflectionDynamic(wrapper).ActiveDocument;
+				autoCad = ComHelper.GetActiveObject("AutoCAD.Application");
+				dynamic activeDocument = ReflectionDynamicWrapperExtension.AsReflectionDynamic(autoCad).ActiveDocument;
 				dynamic dwgName = ReflectionDynamicWrapperExtension.AsReflectionDynamic(activeDocument).Name;
 				// An empty name means no drawing is open, so no document is reported.
 				if (string.IsNullOrEmpty(dwgName))
@@ -52,9 +52,9 @@ namespace Plugins.AutoCAD
 			{
 				// Releasing in finally frees the application reference even when a property read
 				// throws.
-				if (wrapper != null)
+				if (autoCad != null)
 				{
-					Marshal.ReleaseComObject(wrapper);
+					Marshal.ReleaseComObject(autoCad);
 				}
 			}
 		}

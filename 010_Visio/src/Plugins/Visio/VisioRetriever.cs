@@ -42,8 +42,8 @@ namespace Plugins.Visio
 				DocumentInfo documentInfo = new DocumentInfo();
 				// The file name becomes the display name while the full path is kept as related
 				// information.
-				documentInfo.Name = (string)Path.GetFileName(fullName);
-				documentInfo.RelatedInformation = (string)fullName;
+				documentInfo.Name = Path.GetFileName(fullName);
+				documentInfo.RelatedInformation = fullName;
 				documentInfo.Type = "Visio";
 
 				return documentInfo;
