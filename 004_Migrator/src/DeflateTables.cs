@@ -1,9 +1,9 @@
 using System;
 using System.IO;
 
-// Declarations that InflateHelper.cs, ResourceLookup.cs and AssemblyResolver.cs need to compile.
-// Per the project's rule on hidden resources, nothing here decodes: every table, builder and the
-// stream wrapper throw NotSupportedException.
+// The Huffman tables and builders of InflateHelper.cs and the stream unpacker of ResourceLookup.cs
+// and AssemblyResolver.cs. The hidden resources are not unpacked in this build: every table,
+// builder and the unpacker throw NotSupportedException.
 internal sealed class HuffmanNode
 {
 	public bool IsLeaf;

@@ -1,7 +1,7 @@
 using System;
 
-// Declarations that Inflater.cs needs to compile. Per the project's rule on hidden resources,
-// nothing here decodes: every table and builder throws NotSupportedException.
+// The Huffman tables and builders of Inflater.cs. The hidden resources are not unpacked in this
+// build: every table and builder throws NotSupportedException.
 internal sealed class HuffmanNode
 {
     public bool IsLeaf;

@@ -1,8 +1,8 @@
 using System;
 using System.IO;
 
-// Declarations that Inflater.cs and Strings.cs need to compile. Per the project's rule on hidden
-// resources, nothing here decodes: every table, builder and the stream wrapper throw
+// The Huffman tables and builders of Inflater.cs and the stream unpacker of Strings.cs. The hidden
+// string resource is not unpacked in this build: every table, builder and the unpacker throw
 // NotSupportedException.
 internal sealed class HuffmanNode
 {
