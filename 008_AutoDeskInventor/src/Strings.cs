@@ -28,8 +28,8 @@ internal sealed class Strings
 			Stream stream = StreamWrapper.Unpack(Assembly.GetExecutingAssembly().GetManifestResourceStream(Decoder(0)));
 			BinaryReader binaryReader = new BinaryReader(stream);
 			_strings = new Dictionary<int, string>();
-			long num = stream.Length;
-			while (stream.Position < num)
+			long length = stream.Length;
+			while (stream.Position < length)
 			{
 				// Keys come from each entry's start offset: (position + 63) ^ 8460. Offset 0 gives
 				// 8499 and offset 13 gives 8512. Offsets only increase, so Add never sees a
@@ -52,11 +52,11 @@ internal sealed class Strings
 
 	public static string DecodeString(int key)
 	{
-		char[] array = "(>$3".ToCharArray();
-		for (int num = array.Length - 1; num >= 0; num--)
+		char[] chars = "(>$3".ToCharArray();
+		for (int index = chars.Length - 1; index >= 0; index--)
 		{
-			array[num] = (char)(array[num] ^ 114 ^ key);
+			chars[index] = (char)(chars[index] ^ 114 ^ key);
 		}
-		return new string(array);
+		return new string(chars);
 	}
 }
